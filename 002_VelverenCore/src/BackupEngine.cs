@@ -3,8 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace Velveren.Core;
 
-public enum BackupPhase { Scan, Zip, Copy, Done }
-
 public sealed record BackupProgress(
     BackupPhase Phase,
     string Message,
@@ -13,6 +11,15 @@ public sealed record BackupProgress(
     string? CurrentFile = null,
     string? Label = null)
 {
+    /// <summary>For the object initialisers of the M365 engine.</summary>
+    public BackupProgress() : this(BackupPhase.Planning, "") { }
+
+    /// <summary>Bytes for folder backups; the M365 engine counts items.</summary>
+    public ProgressUnit Unit { get; init; }
+
+    /// <summary>Per-account rows of an M365 run; null elsewhere.</summary>
+    public List<MailboxProgress>? Mailboxes { get; init; }
+
     /// <summary>
     /// Zero when the total is unknown or zero, avoiding a division by zero.
     /// </summary>
@@ -316,7 +323,7 @@ public static class BackupEngine
         }
         var zipPath = Path.Combine(targetDir, zipName);
         // Only versioned mode refuses an existing archive; the other modes always overwrite.
-        if (project.Versioning == VersioningMode.Versioned && !overwrite && File.Exists(zipPath))
+        if (project.Versioning == VersioningMode.Version && !overwrite && File.Exists(zipPath))
             throw new BackupException($"{zipName} existiert bereits. Version erhoehen oder Ueberschreiben waehlen.");
 
         progress(new BackupProgress(BackupPhase.Scan, "Dateien werden gezählt", Label: label));
@@ -401,7 +408,7 @@ public static class BackupEngine
             int pruned = 0;
             // Pruning runs after the new archive is in place, so it counts among the kept
             // versions.
-            if (project.Versioning == VersioningMode.Versioned && project.KeepVersions > 0 && pruneAllowed)
+            if (project.Versioning == VersioningMode.Version && project.KeepVersions > 0 && pruneAllowed)
                 pruned = PruneVersions(targetPath, baseName, project.KeepVersions);
 
             var seconds = (DateTimeOffset.UtcNow - started).TotalSeconds;

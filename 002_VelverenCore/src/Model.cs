@@ -24,7 +24,8 @@ public enum CompressionChoice { Fast, Normal, Max }
 
 public enum ProgressUnit { Bytes, Items }
 /// <summary>
-/// Done, Error and Cancelled are end states; the rest are run stages.
+/// Done, Error and Cancelled are end states; the rest are run stages, Planning through
+/// Finalizing. Planning comes first, so a new job starts as running.
 /// </summary>
-public enum BackupPhase { Scan, Zip, Copy, Download, Done, Error, Cancelled }
+public enum BackupPhase { Planning, Scan, Zip, Copy, Download, Finalizing, Done, Error, Cancelled }
 public enum RunState { Ok, Error, Cancelled }

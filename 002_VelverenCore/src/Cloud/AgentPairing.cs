@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Velveren.Core.M365.M365Admin;
+using static Velveren.Core.M365.M365Admin;
 
 namespace Velveren.Core.Cloud;
 
@@ -17,7 +17,7 @@ public sealed record AgentPairing(
     string DeviceId,
     string Token,             // secret
     string ClientPublicKey,
-    string AgentName,
+    string AgentName = "",
     string? CloudDeviceId = null)
 {
     public JsonObject ToJson()
@@ -58,14 +58,6 @@ public sealed record AgentPairing(
                 json?.Str("clientPublicKey") ?? "", json?.Str("agentName") ?? "",
                 json?.Str("cloudDeviceId"));
     }
-}
-
-/// <summary>The one pairing of the current NAS agent.</summary>
-public interface IAgentPairingStore
-{
-    AgentPairing? Load();
-    void Save(AgentPairing pairing);
-    void Delete();
 }
 
 /// <summary>

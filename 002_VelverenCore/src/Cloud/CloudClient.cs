@@ -89,7 +89,7 @@ namespace Velveren.Core.Cloud
         /// <summary>
         /// Shared across devices, so a write can affect how other devices negotiate and prune.
         /// </summary>
-        Task<RepositoryInfo> ReadRepositoryInfoAsync();
+        Task<RepositoryInfo?> ReadRepositoryInfoAsync();
 
         Task WriteRepositoryInfoAsync(RepositoryInfo info);
 
@@ -112,6 +112,6 @@ namespace Velveren.Core.Cloud
         /// <summary>
         /// The tuple is exit code then output.
         /// </summary>
-        Task<(int, string)> RunAsync(string command);
+        Task<(int ExitCode, string Output)> RunAsync(string command);
     }
 }

@@ -1,5 +1,5 @@
 using System.Text.Json.Nodes;
-using Velveren.Core.M365.M365Admin;
+using static Velveren.Core.M365.M365Admin;
 
 namespace Velveren.Core.Cloud;
 

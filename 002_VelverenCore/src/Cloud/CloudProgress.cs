@@ -4,5 +4,5 @@ namespace Velveren.Core.Cloud;
 /// <param name="Message">Short human-readable stage/description.</param>
 /// <param name="DoneBytes">Bytes completed so far (uploaded, downloaded, or restored).</param>
 /// <param name="TotalBytes">Total bytes for the whole operation.</param>
-/// <param name="CurrentFile">File being processed, if applicable.</param>
-public sealed record CloudProgress(string Message, long DoneBytes, long TotalBytes, string CurrentFile);
+/// <param name="CurrentFile">File being processed, if applicable; empty otherwise.</param>
+public sealed record CloudProgress(string Message, long DoneBytes, long TotalBytes, string CurrentFile = "");

@@ -1,12 +1,5 @@
 namespace Velveren.Core.Cloud;
 
-public interface ICloudVaultStore
-{
-    CloudVault? Load();
-    void Save(CloudVault vault);
-    void Delete();
-}
-
 /// <summary>
 /// Where the vault key lives on this device, in the app's secret store.
 /// </summary>

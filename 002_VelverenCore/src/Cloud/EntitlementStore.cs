@@ -1,12 +1,5 @@
 namespace Velveren.Core.Cloud;
 
-public interface IEntitlementStore
-{
-    string? Load();
-    void Save(string ticket);
-    void Delete();
-}
-
 /// <summary>
 /// Where the entitlement ticket lives on this device, in the app's secret store.
 /// </summary>

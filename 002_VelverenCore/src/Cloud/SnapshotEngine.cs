@@ -294,7 +294,7 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
             CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0,
             Files = built,
         };
-        var bytes = manifest.Encode(plain: Vault == null);
+        var bytes = manifest.Encode(pretty: Vault == null);
         await Store.PutObjectAsync($"manifests/{projectId}/{manifest.RunId}", Seal(bytes));
         // Sidecar key list inside the device area: lets prune diff key sets
         // instead of downloading every other snapshot.
