@@ -33,7 +33,7 @@ public class FolderBackupTests
         Assert.Equal(3, third.Version);
         Assert.Equal(1, third.Pruned);
         Assert.Equal(["Meine-Daten_v2.zip", "Meine-Daten_v3.zip"],
-            Directory.GetFiles(target).Select(Path.GetFileName).Order().ToArray());
+            Directory.GetFiles(target).Select(f => Path.GetFileName(f)!).Order().ToArray());
         var entries = ZipRestore.List(third.Path!).Select(e => e.Path).Order().ToArray();
         Assert.Equal(["Meine-Daten/a.txt", "Meine-Daten/sub/b.txt"], entries);
     }

@@ -26,7 +26,7 @@ public class ZipRestoreTests
 
         var progress = new List<Cloud.CloudProgress>();
         ZipRestore.Extract(zip, ["P/sub/"], dir["some"], () => false, progress.Add);
-        Assert.Equal(["b.txt"], Directory.GetFiles(dir["some/P/sub"]).Select(Path.GetFileName).ToArray());
+        Assert.Equal(["b.txt"], Directory.GetFiles(dir["some/P/sub"]).Select(f => Path.GetFileName(f)!).ToArray());
         Assert.False(File.Exists(dir["some/P/a.txt"]));
         Assert.Equal(progress[^1].TotalBytes, progress[^1].DoneBytes);
 

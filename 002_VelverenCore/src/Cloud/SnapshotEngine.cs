@@ -413,9 +413,20 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
     /// read and write them to <paramref name="target"/>.
     ///
     /// A checksum mismatch aborts with an error: a broken repository has to
-    /// stop, never half-materialise.
+    /// stop, never half-materialise, so the broken file is removed again.
     /// </summary>
     private async Task FetchFileAsync(ChunkReader reader, CloudManifest.ManifestFile file,
+        string target, Func<bool> isCancelled, Action<long> written)
+    {
+        try { await WriteFileAsync(reader, file, target, isCancelled, written); }
+        catch (Core.BackupException)
+        {
+            File.Delete(target);
+            throw;
+        }
+    }
+
+    private async Task WriteFileAsync(ChunkReader reader, CloudManifest.ManifestFile file,
         string target, Func<bool> isCancelled, Action<long> written)
     {
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
