@@ -1,5 +1,5 @@
 // Starts one stand-in from the command line, bound to 127.0.0.1:
-//   dotnet run --project stubs/Velveren.Stubs -- graph [port]
+//   dotnet run --project stubs/Velveren.Stubs -- graph|agent [port]
 using Velveren.Stubs;
 
 var kind = args.FirstOrDefault() ?? "";
@@ -15,8 +15,18 @@ switch (kind)
         Console.WriteLine($"VELVEREN_GRAPH_BASE={url}/v1.0 VELVEREN_LOGIN_BASE={url}/login");
         await graph.WaitForShutdownAsync();
         break;
+    case "agent":
+        var folder = Directory.CreateTempSubdirectory("velveren-agent-").FullName;
+        var code = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(4));
+        await using (var agent = await AgentStub.StartAsync(folder, code, port))
+        {
+            Console.WriteLine($"Vault Agent: {agent.Url}  Kopplungscode: {code}  Ablage: {folder}");
+            Console.WriteLine($"VELVEREN_RELEASE_URL={agent.DownloadUrl}/release.json");
+            await Task.Delay(Timeout.Infinite);
+        }
+        break;
     default:
-        Console.Error.WriteLine("Aufruf: Velveren.Stubs graph [port]");
+        Console.Error.WriteLine("Aufruf: Velveren.Stubs graph|agent [port]");
         return 2;
 }
 return 0;

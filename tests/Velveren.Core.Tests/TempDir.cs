@@ -27,11 +27,15 @@ public sealed class TempDir : IDisposable
 static class TestSetup
 {
     /// <summary>
-    /// Secrets the code stores off Windows go to a per-user folder; for the tests that folder lies
-    /// in the temp folder, not in the real user profile.
+    /// Secrets the code stores off Windows go to a per-user folder, and the stand-ins' certificates
+    /// are trusted in the user's certificate store: for the tests both lie in a temp home folder,
+    /// not in the real user profile.
     /// </summary>
     [ModuleInitializer]
-    internal static void KeepSecretsOutOfTheUserFolder() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME",
-            Directory.CreateTempSubdirectory("velveren-secrets-").FullName);
+    internal static void KeepTheUserFolderOutOfIt()
+    {
+        var home = Directory.CreateTempSubdirectory("velveren-home-").FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(home, "data"));
+    }
 }
