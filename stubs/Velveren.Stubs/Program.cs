@@ -1,5 +1,5 @@
 // Starts one stand-in from the command line, bound to 127.0.0.1:
-//   dotnet run --project stubs/Velveren.Stubs -- graph|agent [port]
+//   dotnet run --project stubs/Velveren.Stubs -- graph|agent|portal [port]
 using Velveren.Stubs;
 
 var kind = args.FirstOrDefault() ?? "";
@@ -25,8 +25,16 @@ switch (kind)
             await Task.Delay(Timeout.Infinite);
         }
         break;
+    case "portal":
+        await using (var portal = await PortalStub.StartAsync(Directory.CreateTempSubdirectory("velveren-portal-").FullName, port))
+        {
+            Console.WriteLine($"Portal: {portal.Url}  Kopplungscode: {portal.AddPairingCode("kunde@example.test")}");
+            Console.WriteLine($"Update-Abfrage: {portal.Url}/api/app-update");
+            await Task.Delay(Timeout.Infinite);
+        }
+        break;
     default:
-        Console.Error.WriteLine("Aufruf: Velveren.Stubs graph|agent [port]");
+        Console.Error.WriteLine("Aufruf: Velveren.Stubs graph|agent|portal [port]");
         return 2;
 }
 return 0;
