@@ -35,6 +35,30 @@ public sealed class AppState
     private DateTimeOffset _lastOverviewRefresh = DateTimeOffset.MinValue;
     private readonly Prefs _prefs;
 
+    /// <summary>
+    /// Opens the stores, loads the config and preferences, takes up the saved cloud pairing,
+    /// licence and agent pairing, and starts the 60-second timer with a first check at once.
+    /// </summary>
+    public AppState(DispatcherQueue dispatcher)
+    {
+        _dispatcher = dispatcher;
+        _prefs = Prefs.Load();
+        Store = new ConfigStore();
+        Config = Store.Load();
+        Cloud = new CloudSync();
+        CloudStore = new CloudStorage(Cloud);
+        VaultStore = new CredentialVaultStore();
+        AgentPairings = new CredentialAgentPairingStore();
+        CloudPairing = Cloud.Pairing;
+        Entitlement = Cloud.CurrentEntitlement();
+        AgentPairing = AgentPairings.Load();
+        _timer = dispatcher.CreateTimer();
+        _timer.Interval = TimeSpan.FromSeconds(AutoCheckSeconds);
+        _timer.Tick += OnTimer;
+        _timer.Start();
+        _ = TickAsync();
+    }
+
     private void Ui(Action action)
     {
         if (_dispatcher.HasThreadAccess) action();
@@ -221,7 +245,7 @@ public sealed class AppState
             return;
         }
 
-        if (project.Type == SourceKind.Microsoft)
+        if (project.Type == SourceKind.M365)
         {
             StartM365Backup(project, auto);
             return;
@@ -255,9 +279,9 @@ public sealed class AppState
             try
             {
                 var entry = BackupEngine.Run(project, project.Source, project.Target,
-                    version: version, overwrite: overwrite, auto: auto,
-                    markLatest: !IsQuarantined(project.Id),
-                    cancel: () => flag.IsCancelled,
+                    explicitVersion: version, explicitOverwrite: overwrite, auto: auto,
+                    pruneAllowed: !IsQuarantined(project.Id),
+                    isCancelled: () => flag.IsCancelled,
                     progress: p =>
                     {
                         if (throttle.ShouldSend(p.Phase))
@@ -301,7 +325,7 @@ public sealed class AppState
             }
 
         // Agent-Projekte brauchen KEINE gemountete Share – das entfernte Ziel ist hier das Backupziel.
-        var usesAgent = project.TargetKind == TargetKind.Agent;
+        var usesAgent = project.TargetKind == TargetKind.VaultAgent;
         if (usesAgent && AgentPairing is null)
         {
             // Fehlende Kopplung ist kein Ausreißer im Ziel-Betrieb – eine klare Ursache statt eines Pfadfehlers.
@@ -364,14 +388,14 @@ public sealed class AppState
                     await agentStore.EnforceLanForFirstBackupAsync();
                 var result = await engine.BackupWithReportAsync(
                     project.Source, project.Id, project.Name, project.Excludes, protectedPrefixes,
-                    cancel: () => flag.IsCancelled,
+                    isCancelled: () => flag.IsCancelled,
                     progress: p =>
                     {
-                        if (!throttle.ShouldSend(BackupPhase.Copying)) return;
+                        if (!throttle.ShouldSend(BackupPhase.Copy)) return;
                         Ui(() =>
                         {
                             if (!Jobs.TryGetValue(project.Id, out var state)) return;
-                            state.Phase = BackupPhase.Copying; state.Message = p.Message;
+                            state.Phase = BackupPhase.Copy; state.Message = p.Message;
                             state.DoneBytes = p.DoneBytes; state.TotalBytes = p.TotalBytes;
                             state.CurrentFile = p.CurrentFile.Length == 0 ? null : p.CurrentFile;
                             state.Label = "Snapshot";
@@ -458,7 +482,7 @@ public sealed class AppState
             {
                 var secret = M365Admin.LoadSecret(m365.SecretKeychain);
                 var entry = await M365Engine.RunAsync(m365, secret, project.Target, auto,
-                    http: null, cancel: () => flag.IsCancelled,
+                    http: null, isCancelled: () => flag.IsCancelled,
                     progress: p =>
                     {
                         if (throttle.ShouldSend(p.Phase))
@@ -490,7 +514,7 @@ public sealed class AppState
         Store.AppendHistory(entry, project.Id, Config);
         // Only manual starts leave a failed job on screen; scheduled failures appear only in
         // history.
-        if (!auto) Jobs[project.Id] = new JobState { ProjectId = project.Id, Auto = auto, Phase = BackupPhase.Failed, Message = message };
+        if (!auto) Jobs[project.Id] = new JobState { ProjectId = project.Id, Auto = auto, Phase = BackupPhase.Error, Message = message };
         Notify();
     }
 
@@ -563,7 +587,7 @@ public sealed class AppState
             if (string.IsNullOrEmpty(entry.Label)) entry.Label = null;
             Store.AppendHistory(entry, project.Id, Config);
             var state = Jobs.GetValueOrDefault(project.Id) ?? new JobState { ProjectId = project.Id };
-            state.Phase = back ? BackupPhase.Cancelled : BackupPhase.Failed;
+            state.Phase = back ? BackupPhase.Cancelled : BackupPhase.Error;
             state.Message = error.Message;
             if (auto) Jobs.Remove(project.Id); else Jobs[project.Id] = state;
             if (auto) NotifyAutoResult(project.Name, entry);
@@ -625,7 +649,7 @@ public sealed class AppState
     // Für Vault-Agent-Ziele: fehlt die Kopplung, gibt es keinen Ersatzpfad.
     public SnapshotEngine? SnapshotEngineFor(Project project, CloudVault? vault)
     {
-        if (project.TargetKind == TargetKind.Agent)
+        if (project.TargetKind == TargetKind.VaultAgent)
         {
             if (AgentPairing is not { } pairing) return null;
             return new SnapshotEngine(AgentStoreFor(pairing), project.SnapshotEncrypted ? vault : null);
@@ -761,9 +785,9 @@ public sealed class AppState
         {
             var state = Jobs.GetValueOrDefault(project.Id) ?? new JobState
                 { ProjectId = project.Id, Auto = auto };
-            state.Phase = BackupPhase.Copying;
+            state.Phase = BackupPhase.Copy;
             state.Message = "Verschlüsselt in die Velveren Cloud hochladen";
-            state.Unit = ProgressUnit.Files; state.DoneBytes = 0; state.TotalBytes = 0;
+            state.Unit = ProgressUnit.Bytes; state.DoneBytes = 0; state.TotalBytes = 0;
             Jobs[project.Id] = state;
             Notify();
         }
@@ -780,11 +804,11 @@ public sealed class AppState
             {
                 // Scheduled mirrors do not update the job, since the auto job was already removed
                 // in FinishJob.
-                if (auto || !throttle.ShouldSend(BackupPhase.Copying)) return;
+                if (auto || !throttle.ShouldSend(BackupPhase.Copy)) return;
                 Ui(() =>
                 {
                     if (!Jobs.TryGetValue(project.Id, out var state)) return;
-                    state.Phase = BackupPhase.Copying;
+                    state.Phase = BackupPhase.Copy;
                     state.Message = "Cloud-Upload: " + p.CurrentFile;
                     state.DoneBytes = p.DoneBytes; state.TotalBytes = p.TotalBytes;
                     Changed?.Invoke();
@@ -835,7 +859,7 @@ public sealed class AppState
                     var state = Jobs.GetValueOrDefault(project.Id);
                     if (state is not null)
                     {
-                        state.Phase = back ? BackupPhase.Cancelled : BackupPhase.Failed;
+                        state.Phase = back ? BackupPhase.Cancelled : BackupPhase.Error;
                         state.Message = error.Message;
                         if (auto) Jobs.Remove(project.Id);
                     }

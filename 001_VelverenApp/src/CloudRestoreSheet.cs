@@ -358,7 +358,7 @@ public sealed class CloudRestoreSheet : ContentControl
             {
                 await new SnapshotEngine(State.CloudStore!, vault).RestoreAsync(backupRef, dest, paths,
                     isCancelled: () => flag.IsCancelled,
-                    onProgress: p => DispatcherQueue.TryEnqueue(() =>
+                    progress: p => DispatcherQueue.TryEnqueue(() =>
                     {
                         _progressText = p.CurrentFile.Length == 0 ? p.Message : $"{p.Message}: {p.CurrentFile}";
                         // Guards against a zero or unknown total; the bar stays at 0 instead of

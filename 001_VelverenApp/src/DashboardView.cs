@@ -15,6 +15,9 @@ using Windows.UI;
 
 namespace Velveren.App;
 
+/// <summary>The time range of the dashboard's volume chart.</summary>
+public enum VolRange { H24, D3, W1, M1, M12 }
+
 /// <summary>Übersicht: Kennzahlen, Diagramme, Verbindungen, Speicher und die letzten Läufe.</summary>
 public sealed class DashboardView : ContentControl
 {
@@ -222,11 +225,11 @@ public sealed class DashboardView : ContentControl
         // The 30-day window is measured from the current instant, not from local midnight.
         var cutoff = DateTimeOffset.UtcNow.AddDays(-30);
         var recent = runs.Where(r => r.Entry.At >= cutoff).ToList();
-        var successes = runs.Where(r => r.Entry.State == RunState.Success).ToList();
+        var successes = runs.Where(r => r.Entry.State == RunState.Ok).ToList();
         // With no runs the rate shows 100. For example, 9 successes out of 12 runs gives 75. The
         // rate covers all runs, while volume and run count cover only the last 30 days.
         int rate = runs.Count == 0 ? 100 : (int)Math.Round(100.0 * successes.Count / runs.Count);
-        long volume = recent.Where(r => r.Entry.State == RunState.Success).Sum(r => r.Entry.Size ?? 0);
+        long volume = recent.Where(r => r.Entry.State == RunState.Ok).Sum(r => r.Entry.Size ?? 0);
         int errors = runs.Count(r => r.Entry.State == RunState.Error);
         int auto = recent.Count(r => r.Entry.Auto);
         // The first success is taken as the latest one, which relies on runs being ordered newest
@@ -360,7 +363,7 @@ public sealed class DashboardView : ContentControl
             buckets[idx].Runs++;
             // Only successful runs add volume. Every other state counts as an error, but the run
             // still counts in Runs.
-            if (entry.State == RunState.Success) buckets[idx].Vol += entry.Size ?? 0;
+            if (entry.State == RunState.Ok) buckets[idx].Vol += entry.Size ?? 0;
             else buckets[idx].Err++;
         }
         // Mobilgeräte tragen ihr Backup als Ganzes bei.
@@ -369,7 +372,7 @@ public sealed class DashboardView : ContentControl
             int idx = buckets.FindIndex(b => run.At >= b.From && run.At < b.To);
             if (idx < 0) continue;
             buckets[idx].Runs++;
-            if (run.Success) buckets[idx].VolMobile += run.Size;
+            if (run.Ok) buckets[idx].VolMobile += run.Size;
             else buckets[idx].Err++;
         }
 
@@ -511,7 +514,7 @@ public sealed class DashboardView : ContentControl
     private FrameworkElement TrendCard(List<(Project Project, HistoryEntry Entry)> runs)
     {
         var points = runs
-            .Where(r => r.Entry.State == RunState.Success && r.Entry.Seconds.HasValue)
+            .Where(r => r.Entry.State == RunState.Ok && r.Entry.Seconds.HasValue)
             .Take(20).Reverse().ToList();
         // The average speed is total bytes over total seconds of the plotted runs, not the mean of
         // the per-run speeds.
@@ -588,7 +591,7 @@ public sealed class DashboardView : ContentControl
         var byName = new Dictionary<string, long>();
         foreach (var (project, entry) in runs)
         {
-            if (entry.State != RunState.Success || entry.At < cutoff) continue;
+            if (entry.State != RunState.Ok || entry.At < cutoff) continue;
             // Volume is grouped by project name, so projects that share a name are merged.
             byName[project.Name] = byName.GetValueOrDefault(project.Name) + (entry.Size ?? 0);
         }
@@ -793,7 +796,7 @@ public sealed class DashboardView : ContentControl
             Row(cells);
             // For failed or unfinished runs, the message is put on every cell, so hovering
             // anywhere in the row shows it.
-            if (entry.State != RunState.Success && entry.Message is { } message)
+            if (entry.State != RunState.Ok && entry.Message is { } message)
                 foreach (var element in cells) ToolTipService.SetToolTip(element, message);
             if (n < runList.Count - 1)
                 Divider();

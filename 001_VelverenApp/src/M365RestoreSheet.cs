@@ -324,7 +324,7 @@ public sealed class M365RestoreSheet : ContentControl
         var scopeBlock = VStack(7, FieldLabel("Wiederherstellen"), scopeFrame);
         Grid.SetColumn(scopeBlock, 1);
         row.Children.Add(scopeBlock);
-        var count = Label(SelectionSummary, 11, DimColor, nowrap: true);
+        var count = Label(SelectionSummary, 11, DimColor);
         count.VerticalAlignment = VerticalAlignment.Bottom;
         count.HorizontalAlignment = HorizontalAlignment.Right;
         Grid.SetColumn(count, 2);
@@ -384,12 +384,12 @@ public sealed class M365RestoreSheet : ContentControl
             // covers; the scope and the checkboxes decide that.
             bool active = _activeFolder == folder.Path;
             var name = Label(folder.Path, 11.5, active ? AccentColor : TextColor,
-                nowrap: true, wrap: false);
+                wrap: false);
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             name.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(name, 1);
             row.Children.Add(name);
-            var size = Label($"{folder.Count}", 10.5, DimColor, nowrap: true);
+            var size = Label($"{folder.Count}", 10.5, DimColor);
             size.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(size, 2);
             row.Children.Add(size);
@@ -482,9 +482,9 @@ public sealed class M365RestoreSheet : ContentControl
         if (message.HasAttachments)
             subject.Children.Add(new FontIcon
             { Glyph = "\uE723", FontSize = 9, Foreground = Dim, VerticalAlignment = VerticalAlignment.Center });
-        var meta = HStack(6, Label(message.From.Length == 0 ? "–" : message.From, 10.5, MutedColor, nowrap: true),
+        var meta = HStack(6, Label(message.From.Length == 0 ? "–" : message.From, 10.5, MutedColor),
             Label(message.ReceivedDate?.ToLocalTime().ToString("dd.MM.yy HH:mm") ?? "",
-                10, DimColor, nowrap: true));
+                10, DimColor));
         var text = VStack(2, subject, meta);
         Grid.SetColumn(text, 1);
         row.Children.Add(text);
@@ -551,7 +551,7 @@ public sealed class M365RestoreSheet : ContentControl
         _ = Task.Run(() =>
         {
             var files = M365Drives.ListFiles(root)
-                .Select(f => new RestoreFileItem(f.Path, f.Bytes)).ToList();
+                .Select(f => new RestoreFileItem(f.Path, f.Size)).ToList();
             // Listing runs off the UI thread; the result is applied on the dispatcher because the
             // browser is a UI element.
             DispatcherQueue.TryEnqueue(() => { _driveFiles = files; _driveBrowser?.SetFiles(files); });
@@ -656,7 +656,7 @@ public sealed class M365RestoreSheet : ContentControl
     private FrameworkElement DestinationRow()
     {
         var path = Label(_destination ?? "kein Zielordner gewählt", 12,
-            _destination is null ? DimColor : MutedColor, nowrap: true);
+            _destination is null ? DimColor : MutedColor);
         path.TextTrimming = TextTrimming.CharacterEllipsis;
         path.VerticalAlignment = VerticalAlignment.Center;
         var pick = RaisedButton("Ordner wählen …", async () =>
@@ -738,7 +738,7 @@ public sealed class M365RestoreSheet : ContentControl
             RestoreMode.Teams => "HTML-Archiv wird erstellt …",
             _ => _delivery == MailDelivery.Mailbox ? "Nachrichten werden ins Postfach zurückgespielt …" : "Nachrichten werden exportiert …",
         }, 13.5, bold: true));
-        var count = Label($"{_done}/{_total}", 12, DimColor, nowrap: true);
+        var count = Label($"{_done}/{_total}", 12, DimColor);
         Grid.SetColumn(count, 1);
         row.Children.Add(count);
         col.Children.Add(row);

@@ -76,7 +76,7 @@ public sealed class ProjectEditorSheet : ContentControl
         Build();
         // An M365 project that is already configured loads its mailbox list once when the sheet
         // opens. Otherwise the picker would show every saved selection as "not found in tenant".
-        if (_project.Type == SourceKind.Microsoft365 && M365Configured && _mailboxList.Count == 0)
+        if (_project.Type == SourceKind.M365 && M365Configured && _mailboxList.Count == 0)
             CheckConnection();
     }
 
@@ -115,25 +115,25 @@ public sealed class ProjectEditorSheet : ContentControl
             // Index 0 is the folder source and index 1 is Microsoft 365. The item order must match
             // the mapping in SelectionChanged and the SelectedIndex expression.
             kind.Items.Add("Microsoft 365 (Postfächer)");
-            kind.SelectedIndex = _project.Type == SourceKind.Microsoft365 ? 1 : 0;
+            kind.SelectedIndex = _project.Type == SourceKind.M365 ? 1 : 0;
             kind.SelectionChanged += (_, _) =>
             {
                 // Changing the kind rebuilds the whole sheet. The M365 section, the target segment
                 // picker and the folder options depend on Type, so they appear or disappear
                 // together.
-                _project.Type = kind.SelectedIndex == 1 ? SourceKind.Microsoft365 : SourceKind.Folder;
+                _project.Type = kind.SelectedIndex == 1 ? SourceKind.M365 : SourceKind.Folder;
                 Build();
             };
             s1.Children.Add(Field("Art der Quelle", kind));
         }
-        var nameBox = Ui.DarkTextBox(_project.Type == SourceKind.Microsoft365 ? "z. B. Kunde X Postfächer" : "z. B. Website-Projekt", _project.Name);
+        var nameBox = Ui.DarkTextBox(_project.Type == SourceKind.M365 ? "z. B. Kunde X Postfächer" : "z. B. Website-Projekt", _project.Name);
         nameBox.TextChanged += (_, _) => _project.Name = nameBox.Text;
         s1.Children.Add(Field("Name", nameBox));
 
         // Choosing a folder also fills in an empty project name from the last path segment. For
         // example, "C:\Work\Site\" becomes "Site". The trailing separator is trimmed first because
         // GetFileName would otherwise return an empty string.
-        if (_project.Type != SourceKind.Microsoft365)
+        if (_project.Type != SourceKind.M365)
             s1.Children.Add(Field("Ordner auf diesem PC", FolderPicker(_project.Source, path =>
             {
                 _project.Source = path;
@@ -143,7 +143,7 @@ public sealed class ProjectEditorSheet : ContentControl
             })));
         body.Children.Add(Ui.Inset(s1));
 
-        if (_project.Type == SourceKind.Microsoft365)
+        if (_project.Type == SourceKind.M365)
             body.Children.Add(State.HasFeature(Feature.Microsoft365) ? M365Section() : M365LockedSection());
 
         // === Ziel ===============================================
@@ -151,15 +151,15 @@ public sealed class ProjectEditorSheet : ContentControl
         // Only folder sources can choose between a folder target and the agent. An M365 project
         // keeps whatever TargetKind it already has.
         if (_project.Type == SourceKind.Folder)
-            s2.Children.Add(SegmentPicker(["Ordner (NAS-Freigabe, Festplatte)", "Mein NAS (Velveren Vault Agent)"], _project.TargetKind == TargetKind.Agent ? 1 : 0, i =>
+            s2.Children.Add(SegmentPicker(["Ordner (NAS-Freigabe, Festplatte)", "Mein NAS (Velveren Vault Agent)"], _project.TargetKind == TargetKind.VaultAgent ? 1 : 0, i =>
             {
-                _project.TargetKind = i == 1 ? TargetKind.Agent : TargetKind.Folder;
+                _project.TargetKind = i == 1 ? TargetKind.VaultAgent : TargetKind.Folder;
                 // An agent target supports only the snapshot format, so switching to it forces
                 // Snapshots. Save enforces the same rule again.
-                if (_project.TargetKind == TargetKind.Agent) _project.FolderFormat = FolderFormat.Snapshots;
+                if (_project.TargetKind == TargetKind.VaultAgent) _project.FolderFormat = FolderFormat.Snapshot;
                 Build();
             }));
-        if (_project.TargetKind == TargetKind.Agent)
+        if (_project.TargetKind == TargetKind.VaultAgent)
         {
             s2.Children.Add(AgentTargetSection());
         }
@@ -223,7 +223,7 @@ public sealed class ProjectEditorSheet : ContentControl
 
         Content = Sheet.Chrome(
             _isNew ? "Neues Projekt" : _project.Name,
-            _project.Type == SourceKind.Microsoft365 ? "Postfächer eines Microsoft-365-Tenants, Ziel auf dem NAS" : "Quelle auf dem PC, Ziel auf dem NAS",
+            _project.Type == SourceKind.M365 ? "Postfächer eines Microsoft-365-Tenants, Ziel auf dem NAS" : "Quelle auf dem PC, Ziel auf dem NAS",
             body,
             footer,
             true,
@@ -240,9 +240,9 @@ public sealed class ProjectEditorSheet : ContentControl
             var format = SegmentPicker(
                 ["Snapshots (platzsparend, empfohlen)", "ZIP-Archive (ohne Velveren lesbar)"],
                 (int)_project.FolderFormat == 0 ? 0 : 1,
-                i => { _project.FolderFormat = i == 0 ? FolderFormat.Snapshots : FolderFormat.Zip; Build(); });
+                i => { _project.FolderFormat = i == 0 ? FolderFormat.Snapshot : FolderFormat.Zip; Build(); });
             body.Children.Add(Field("Speicherformat", Ui.VStack(6, format,
-                Ui.Label(_project.FolderFormat == FolderFormat.Snapshots
+                Ui.Label(_project.FolderFormat == FolderFormat.Snapshot
                     ? "Jeder Lauf ist ein Wiederherstellungspunkt; unveränderte Dateien belegen keinen zusätzlichen Platz. Wiederherstellen (auch einzelner Dateien) über Velveren."
                     : "Jeder Lauf erzeugt ein vollständiges ZIP – auf jedem System ohne Velveren lesbar, braucht aber pro Version den vollen Platz.",
                     11, Ui.DimColor, wrap: true))));
@@ -250,7 +250,7 @@ public sealed class ProjectEditorSheet : ContentControl
 
         // Snapshot projects get retention and encryption options. ZIP projects get archive naming,
         // versioning mode and compression instead.
-        if (_project.FolderFormat == FolderFormat.Snapshots)
+        if (_project.FolderFormat == FolderFormat.Snapshot)
         {
             body.Children.Add(Field("Snapshots behalten", KeepPicker(_project.KeepVersions, v => _project.KeepVersions = v)));
             var enc = Ui.DarkCheck("Ziel verschlüsseln (Zero-Knowledge)", _project.SnapshotEncrypted, v => { _project.SnapshotEncrypted = v; Build(); });
@@ -275,10 +275,10 @@ public sealed class ProjectEditorSheet : ContentControl
             versioning.Items.Add("Zeitstempel im Namen");
             // Any mode other than Single or Timestamped, including Enumerated, maps to index 0.
             // This matches the reverse mapping in the handler.
-            versioning.SelectedIndex = _project.Versioning switch { VersioningMode.Single => 1, VersioningMode.Timestamped => 2, _ => 0 };
+            versioning.SelectedIndex = _project.Versioning switch { VersioningMode.Single => 1, VersioningMode.Timestamp => 2, _ => 0 };
             versioning.SelectionChanged += (_, _) =>
             {
-                _project.Versioning = versioning.SelectedIndex switch { 1 => VersioningMode.Single, 2 => VersioningMode.Timestamped, _ => VersioningMode.Enumerated };
+                _project.Versioning = versioning.SelectedIndex switch { 1 => VersioningMode.Single, 2 => VersioningMode.Timestamp, _ => VersioningMode.Version };
                 Build();
             };
             var compression = Ui.DarkCombo();
@@ -293,7 +293,7 @@ public sealed class ProjectEditorSheet : ContentControl
 
             // Keeping old versions and per-version folders only apply to enumerated versions.
             // Single and timestamped modes do not show these options.
-            if (_project.Versioning == VersioningMode.Enumerated)
+            if (_project.Versioning == VersioningMode.Version)
             {
                 var sub = Ui.DarkCheck("Jede Version in eigenem Ordner (v1/, v2/, …)", _project.VersionFolders, v => _project.VersionFolders = v);
                 sub.Margin = new Thickness(0, 18, 0, 0);
@@ -449,15 +449,15 @@ public sealed class ProjectEditorSheet : ContentControl
             src.Children.Add(Ui.DarkCheck("Mail (Postfächer)", _sourceMail, v => _sourceMail = v));
             var oneDrive = Ui.DarkCheck("OneDrive (persönliche Dateien)", _sourceOneDrive, v => _sourceOneDrive = v);
             // OneDrive uses the SharePoint feature flag, not a separate one.
-            oneDrive.IsEnabled = State.HasFeature(Feature.SharePoint);
+            oneDrive.IsEnabled = State.HasFeature(Feature.M365SharePoint);
             src.Children.Add(oneDrive);
             var sharePoint = Ui.DarkCheck("SharePoint (Team-Websites, Dokumentbibliotheken)", _sourceSharePoint, v => _sourceSharePoint = v);
-            sharePoint.IsEnabled = State.HasFeature(Feature.SharePoint);
+            sharePoint.IsEnabled = State.HasFeature(Feature.M365SharePoint);
             src.Children.Add(sharePoint);
             var teams = Ui.DarkCheck("Teams (Kanal- und Chat-Nachrichten)", _sourceTeams, v => _sourceTeams = v);
-            teams.IsEnabled = State.HasFeature(Feature.Teams);
+            teams.IsEnabled = State.HasFeature(Feature.M365Teams);
             src.Children.Add(teams);
-            if (!State.HasFeature(Feature.SharePoint) || !State.HasFeature(Feature.Teams))
+            if (!State.HasFeature(Feature.M365SharePoint) || !State.HasFeature(Feature.M365Teams))
                 src.Children.Add(Ui.Label("OneDrive/SharePoint- und Teams-Backup sind Teil der Business-Pläne.", 11, Ui.DimColor, wrap: true));
             col.Children.Add(Field("Quellen", src));
 
@@ -588,7 +588,7 @@ public sealed class ProjectEditorSheet : ContentControl
             // Progress messages can come from a background thread. They are marshalled to the UI
             // thread through DispatcherQueue before touching fields or rebuilding.
             var result = await M365Setup.OneClickSetupAsync(
-                "YOUR_M365_CLIENT_ID",
+                State.Config.Settings.M365App.ClientId,
                 null,
                 Sheet.OpenUrl,
                 message => DispatcherQueue.TryEnqueue(() => { _m365Hint = message; Build(); }));
@@ -732,14 +732,14 @@ public sealed class ProjectEditorSheet : ContentControl
     {
         var name = _project.Name.Trim();
         if (name.Length == 0) { _error = "Bitte einen Namen angeben."; Build(); return; }
-        if (_project.TargetKind == TargetKind.Agent)
+        if (_project.TargetKind == TargetKind.VaultAgent)
         {
             // Das Agent-Ziel kommt aus der Kopplung – ein vorgewählter Ordner wird nicht genutzt.
             if (State.AgentPairing is null)
             { _error = "Bitte zuerst mit dem Vault Agent koppeln."; Build(); return; }
             // An agent target always stores snapshots with no folder path or bookmark. Any folder
             // chosen earlier is discarded.
-            _project.FolderFormat = FolderFormat.Snapshots;
+            _project.FolderFormat = FolderFormat.Snapshot;
             _project.Target = "";
             _project.TargetBookmark = null;
         }
@@ -748,7 +748,7 @@ public sealed class ProjectEditorSheet : ContentControl
             _error = "Bitte einen Zielordner wählen."; Build(); return;
         }
 
-        if (_project.Type == SourceKind.Microsoft365)
+        if (_project.Type == SourceKind.M365)
         {
             if (!State.HasFeature(Feature.Microsoft365))
             { _error = "Microsoft-365-Backup ist Teil der Business-Pläne. Bitte in den Einstellungen einen Plan freischalten."; Build(); return; }

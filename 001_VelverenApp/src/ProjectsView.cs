@@ -121,7 +121,7 @@ public sealed class ProjectsView : ContentControl
             child.VerticalAlignment = VerticalAlignment.Center;
 
         var paths = Ui.VStack(5, label,
-            PathLine("Von", project.Type == SourceKind.Microsoft365 ? M365SourceLabel(project) : project.Source),
+            PathLine("Von", project.Type == SourceKind.M365 ? M365SourceLabel(project) : project.Source),
             PathLine("Nach", project.TargetKind == TargetKind.VaultAgent ? "Vault Agent (Mein NAS)" : project.Target));
         paths.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(paths, 1);
@@ -152,7 +152,7 @@ public sealed class ProjectsView : ContentControl
             else info.Children.Add(Ui.Label("noch nie gesichert", 12.5, color: Ui.DimColor));
             if (lastOk?.SizeLabel is { } size)
             {
-                var unit = project.Type == SourceKind.Microsoft365 ? "Nachrichten" : "Dateien";
+                var unit = project.Type == SourceKind.M365 ? "Nachrichten" : "Dateien";
                 // The count is appended only when the last good run recorded one; mail projects
                 // count messages, so the unit changes with the source type.
                 var detail = Ui.Label(size + (lastOk.Files is { } n ? $" · {n} {unit}" : ""),
@@ -172,7 +172,7 @@ public sealed class ProjectsView : ContentControl
 
         // Aktionen: Wiederherstellen → Bearbeiten → Sichern.
         var restore = Ui.IconButton("\uE81C", () => _window.RestoreProject(project),
-            project.Type == SourceKind.Microsoft365
+            project.Type == SourceKind.M365
                 ? "Wiederherstellen (Postfächer, OneDrive, Teams)" : "Wiederherstellen (einzelne Dateien oder alles)");
         restore.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(restore, 3);

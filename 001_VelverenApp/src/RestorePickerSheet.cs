@@ -286,7 +286,7 @@ public sealed class RestorePickerSheet : ContentControl
         Task.Run(async () =>
         {
             // Ensure the target share is mounted
-            if (project.TargetKind != TargetKind.Direct) await Mounter.EnsureMountedAsync(project.Target);
+            if (project.TargetKind != TargetKind.VaultAgent) await Mounter.EnsureMountedAsync(project.Target);
             List<RestorePoint>? points = null;
             string? error = null;
             try

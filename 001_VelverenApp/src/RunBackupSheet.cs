@@ -71,7 +71,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
         }
         Content = Sheet.Chrome(
             $"Backup: {_project.Name}",
-            _project.TargetKind == TargetKind.Agent
+            _project.TargetKind == TargetKind.VaultAgent
                 ? $"Vault Agent „{State.AgentPairing?.AgentName ?? "Mein NAS"}“"
                 : _project.Target,
             rows,
@@ -130,8 +130,8 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
         }
         return new Border
         {
-            Background = With(WarnColor, 0.06),
-            BorderBrush = With(WarnColor, 0.25),
+            Background = Ui.With(WarnColor, 0.06),
+            BorderBrush = Ui.With(WarnColor, 0.25),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(14),
@@ -159,7 +159,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
                 // Storing before mounting is required because EnsureMountedAsync reads the stored
                 // credentials for the host rather than taking them as arguments.
                 if (enteredNew) Mounter.StoreCredentials(host, _smbUser, _smbPassword);
-                var ok = await Mounter.EnsureMountedAsync(_project.Target, interactive: false);
+                var ok = await Mounter.EnsureMountedAsync(_project.Target, auto: true);
                 // The mount runs on a worker thread, so all field changes and rebuilds are
                 // marshalled back to the UI dispatcher.
                 DispatcherQueue.TryEnqueue(() =>
@@ -202,7 +202,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
     private FrameworkElement SetupSection()
     {
         // Nachrichtenarchiv: immer inkrementell (Delta).
-        if (_project.Type == SourceKind.OutlookPst)
+        if (_project.Type == SourceKind.M365)
         {
             return VStack(8,
                 Label("Gesichert wird inkrementell (Delta): nur neue und geänderte Nachrichten seit dem letzten Lauf.", 13, MutedColor, wrap: true),
@@ -210,7 +210,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
         }
 
         // Snapshot-Format: neuer Snapshot je Lauf, kein Versionszähler.
-        if (_project.FolderFormat == FolderFormat.Snapshots)
+        if (_project.FolderFormat == FolderFormat.Snapshot)
         {
             var vs = VStack(8, Label("Es wird ein neuer Snapshot erstellt – unveränderte Dateien belegen keinen zusätzlichen Platz.", 13, MutedColor, wrap: true),
                 Label(_project.KeepVersions > 0
@@ -264,7 +264,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
             };
         }
 
-        return Label(_project.Versioning == VersioningMode.Replace
+        return Label(_project.Versioning == VersioningMode.Single
             ? $"Das bestehende Archiv „{_project.ArchiveBase}.zip“ wird ersetzt."
             : "Es wird ein neues Archiv mit Zeitstempel erstellt.", 13, MutedColor, wrap: true);
     }
@@ -361,7 +361,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
     private static Windows.UI.Color MailboxColor(MailboxProgress.MailboxState s) => s switch
     {
         MailboxProgress.MailboxState.Running => AccentColor,
-        MailboxProgress.MailboxState.Done => GoodColor,
+        MailboxProgress.MailboxState.Finished => GoodColor,
         MailboxProgress.MailboxState.Skipped => WarnColor,
         MailboxProgress.MailboxState.Failed => BadColor,
         _ => DimColor,
@@ -369,18 +369,19 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
 
     private static string PhaseTitle(JobState job) => job.Phase switch
     {
-        BackupPhase.Scanning => job.Unit == ProgressUnit.Messages ? job.Message : "Dateien werden gezählt …",
-        BackupPhase.Compressing or BackupPhase.DownloadingSnapshotFile => job.Message,
-        BackupPhase.Uploading => job.Message.Length > 0 ? job.Message : "Übertragung auf das NAS …",
+        BackupPhase.Scan => job.Unit == ProgressUnit.Items ? job.Message : "Dateien werden gezählt …",
+        BackupPhase.Zip or BackupPhase.Download => job.Message,
+        BackupPhase.Copy => job.Message.Length > 0 ? job.Message : "Übertragung auf das NAS …",
         BackupPhase.Done => "Backup abgeschlossen",
-        BackupPhase.Failed => "Backup fehlgeschlagen",
-        _ => "Abgebrochen",
+        BackupPhase.Error => "Backup fehlgeschlagen",
+        BackupPhase.Cancelled => "Abgebrochen",
+        _ => job.Message,
     };
 
     private static Windows.UI.Color BarColor(JobState job) => job.Phase switch
     {
         BackupPhase.Done => GoodColor,
-        BackupPhase.Failed => BadColor,
+        BackupPhase.Error => BadColor,
         BackupPhase.Cancelled => WarnColor,
         _ => AccentColor,
     };
@@ -389,7 +390,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
     {
         // Message-archive results are reported as message counts and newly stored size rather than
         // files and speed.
-        if (job.Result is { } r && _project.Type == SourceKind.OutlookPst)
+        if (job.Result is { } r && _project.Type == SourceKind.M365)
         {
             var lines = VStack(5, Label($"{r.Label} gesichert · {r.Files ?? 0} Nachrichten", 13, GoodColor, bold: true),
                 Label($"{r.SizeLabel ?? "0 B"} neu gespeichert" + (r.Seconds is { } sd ? " · " + Fmt.Duration(sd) : ""), 11.5, MutedColor, mono: true));
@@ -412,9 +413,9 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
             }
             return panel;
         }
-        if (job.Phase is BackupPhase.Cancelled or BackupPhase.Failed)
+        if (job.Phase is BackupPhase.Cancelled or BackupPhase.Error)
         {
-            return Label(job.Message, 12.5, job.Phase == BackupPhase.Failed ? BadColor : WarnColor, wrap: true);
+            return Label(job.Message, 12.5, job.Phase == BackupPhase.Error ? BadColor : WarnColor, wrap: true);
         }
         // A finished job without result and not cancelled or failed shows nothing.
         return new Grid();
@@ -437,7 +438,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
         // every other kind can start at once.
         start.IsEnabled = !_scanning
                           || _project.Type != SourceKind.Folder
-                          || _project.FolderFormat != FolderFormat.Flat
+                          || _project.FolderFormat != FolderFormat.Zip
                           || _project.Versioning != VersioningMode.Version;
         return Sheet.Footer(RaisedButton("Abbrechen", _window.CloseSheet), start);
     }
@@ -447,7 +448,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
         var p = _project;
         // Agent-Ziel: kein lokales Laufwerk prüfen/mounten – der Lauf wird auf dem
         // NAS ausgeführt (agent). Scan-Status direkt als „erreichbar“ setzen.
-        if (p.TargetKind == TargetKind.Agent)
+        if (p.TargetKind == TargetKind.VaultAgent)
         {
             // Agent targets skip the mount and directory check entirely and are marked reachable,
             // since the run does not use a local path.
@@ -455,13 +456,13 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
             return;
         }
         // Netzwerkpfad ggf. selbst verbinden.
-        await Mounter.EnsureMountedAsync(p.Target, interactive: false);
+        await Mounter.EnsureMountedAsync(p.Target, auto: true);
         var (found, reachable) = await Task.Run(() =>
         {
             var r = Directory.Exists(p.Target);
             // Only flat, versioned folder projects need the latest version number; all other kinds
             // return null and just report reachability.
-            if (p.Type != SourceKind.Folder || p.FolderFormat != FolderFormat.Flat
+            if (p.Type != SourceKind.Folder || p.FolderFormat != FolderFormat.Zip
                 || p.Versioning != VersioningMode.Version || !r)
             {
                 return ((int?)null, r);
@@ -488,7 +489,7 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
         int? version = null;
         // The version is passed only for flat, versioned folder projects; unparsable text sends
         // null rather than blocking the start.
-        if (_project is { Type: SourceKind.Folder, FolderFormat: FolderFormat.Flat, Versioning: VersioningMode.Version }
+        if (_project is { Type: SourceKind.Folder, FolderFormat: FolderFormat.Zip, Versioning: VersioningMode.Version }
             && int.TryParse(_versionText, out var t))
         {
             version = t;

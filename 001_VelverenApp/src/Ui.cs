@@ -403,7 +403,7 @@ public static class Ui
     /// </summary>
     public static Color StateColor(RunState? state) => state switch
     {
-        RunState.Failed => BadColor,
+        RunState.Error => BadColor,
         RunState.Cancelled => WarnColor,
         _ => GoodColor,
     };
@@ -425,8 +425,8 @@ public static class Ui
         {
             (text, fill, textColor) = state.GetValueOrDefault() switch
             {
-                RunState.Done => ("Erfolgreich", GoodFillColor, InkColor),
-                RunState.Failed => ("Fehler", BadFillColor, PaperColor),
+                RunState.Ok => ("Erfolgreich", GoodFillColor, InkColor),
+                RunState.Error => ("Fehler", BadFillColor, PaperColor),
                 _ => ("Abgebrochen", Color.FromArgb(36, 0x80, 0x7e, 0x76), TextColor),
             };
         }
