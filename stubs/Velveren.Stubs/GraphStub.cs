@@ -36,6 +36,12 @@ public sealed class GraphStub(GraphTenant tenant)
             var auth = ctx.Request.Headers.Authorization.ToString();
             if (!auth.StartsWith("Bearer ") || !_tokens.Contains(auth[7..]))
                 return Error(401, "InvalidAuthenticationToken", "Access token is empty or invalid.");
+            if (Tenant.ThrottleNext > 0)
+            {
+                Tenant.ThrottleNext--;
+                ctx.Response.Headers.RetryAfter = "0";
+                return Error(429, "TooManyRequests", "Too many requests.");
+            }
             var segments = path[6..].Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
             return Graph(ctx, ctx.Request.Method, segments, body) ?? Error(404, "notFound", "Resource not found: " + path);
         }

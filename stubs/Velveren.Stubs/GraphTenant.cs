@@ -15,6 +15,8 @@ public sealed class GraphTenant
     /// <summary>Delta links from before this change number answer 410 Gone.</summary>
     public long ExpiredBefore { get; set; }
     public long Seq { get; private set; }
+    /// <summary>So many of the next Graph requests are answered 429 (too many requests).</summary>
+    public int ThrottleNext { get; set; }
     public object Lock { get; } = new();
 
     public List<GraphApp> Apps { get; } = [];

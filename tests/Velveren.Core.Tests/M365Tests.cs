@@ -35,6 +35,8 @@ public class M365Tests : IAsyncLifetime
     [Fact]
     public async Task VerifyListsMailboxesAndAWrongSecretFailsClearly()
     {
+        // Throttled requests are waited out and sent again.
+        _tenant.ThrottleNext = 2;
         var boxes = await M365Engine.VerifyConnectionAsync(_tenant.TenantId, _app.ClientId, _app.Secrets[0]);
         Assert.Equal(["anna@contoso.test", "ben@contoso.test", "dora@contoso.test"], boxes.Select(b => b.Upn).ToArray());
 
