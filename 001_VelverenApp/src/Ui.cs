@@ -399,7 +399,7 @@ public static class Ui
     };
 
     /// <summary>
-    /// Null, Done and any other state map to the good color. Only Failed and Cancelled differ.
+    /// Null, Ok and any other state map to the good color. Only Error and Cancelled differ.
     /// </summary>
     public static Color StateColor(RunState? state) => state switch
     {
@@ -412,7 +412,7 @@ public static class Ui
     public static Border StatusPill(RunState? state, bool running = false)
     {
         // Running overrides the state entirely. Otherwise a null state becomes the enum's default
-        // value, and any state other than Done or Failed is shown as cancelled.
+        // value, and any state other than Ok or Error is shown as cancelled.
         string text;
         Color fill, textColor;
         if (running)
