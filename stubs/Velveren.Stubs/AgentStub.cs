@@ -57,14 +57,7 @@ public sealed class AgentStub : IAsyncDisposable
     public static async Task<AgentStub> StartAsync(string folder, string pairingCode, int port = 0, X509Certificate2? certificate = null)
     {
         var stub = new AgentStub(folder, pairingCode, certificate);
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k =>
-        {
-            k.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(stub.Certificate));
-            k.Listen(IPAddress.Loopback, 0);
-        });
-        stub._app = builder.Build();
+        stub._app = StubHost.Create(port, stub.Certificate, plainHttpToo: true);
         stub._app.Map("/{**path}", async ctx => await stub.Handle(ctx, await ReadBody(ctx)).ExecuteAsync(ctx));
         await stub._app.StartAsync();
         var urls = stub._app.Urls.Select(u => u.Replace("localhost", "127.0.0.1").TrimEnd('/')).ToList();
@@ -111,7 +104,7 @@ public sealed class AgentStub : IAsyncDisposable
             if (!auth.StartsWith("Bearer ") || !_devices.ContainsKey(auth[7..]))
                 return Error(401, "Dieses Gerät ist nicht (mehr) gekoppelt.");
         }
-        if (path == "/v1/keys") return Keys(ctx.Request.Query["prefix"].ToString(), ctx.Request.Query["contains"].ToString());
+        if (path == "/v1/keys") return StubHost.Keys(Folder, ctx.Request.Query["prefix"].ToString(), ctx.Request.Query["contains"].ToString());
         if (path.StartsWith("/v1/objects/")) return Objects(ctx, method, path["/v1/objects/".Length..], body);
         if (path.StartsWith("/v1/prune/") && method == "POST")
             return Prune(path["/v1/prune/".Length..], double.Parse(ctx.Request.Query["graceHours"].ToString(), System.Globalization.CultureInfo.InvariantCulture));
@@ -143,25 +136,10 @@ public sealed class AgentStub : IAsyncDisposable
         return GraphStub.Json(new JsonObject { ["agentId"] = AgentId, ["publicKey"] = PublicKey, ["fingerprint"] = Fingerprint, ["token"] = token });
     }
 
-    private string? PathFor(string key) =>
-        key.Split('/').Any(p => p is "" or "." or "..") ? null : Path.Combine([Folder, .. key.Split('/')]);
-
-    private IResult Keys(string prefix, string contains)
-    {
-        var lines = new StringBuilder();
-        if (Directory.Exists(Folder))
-            foreach (var file in Directory.EnumerateFiles(Folder, "*", SearchOption.AllDirectories))
-            {
-                var key = Path.GetRelativePath(Folder, file).Replace(Path.DirectorySeparatorChar, '/');
-                if (key.StartsWith(prefix, StringComparison.Ordinal) && key.Contains(contains, StringComparison.Ordinal))
-                    lines.Append(key).Append('\n');
-            }
-        return Results.Text(lines.ToString());
-    }
 
     private IResult Objects(HttpContext ctx, string method, string key, byte[] body)
     {
-        if (PathFor(key) is not { } file) return Error(400, "Ungültiger Schlüssel.");
+        if (StubHost.PathFor(Folder, key) is not { } file) return Error(400, "Ungültiger Schlüssel.");
         switch (method)
         {
             case "PUT":
@@ -242,5 +220,5 @@ public sealed class AgentStub : IAsyncDisposable
         return GraphStub.Json(new JsonObject { ["reached"] = reached });
     }
 
-    private static IResult Error(int status, string message) => GraphStub.Json(new JsonObject { ["error"] = message }, status);
+    private static IResult Error(int status, string message) => StubHost.Error(status, message);
 }

@@ -162,21 +162,13 @@ public sealed class PortalStub : IAsyncDisposable
                 if (target == null) return Error(404, "Unbekannter Vault.");
                 lock (Devices) return GraphStub.Json(new JsonObject { ["addresses"] = new JsonArray(target.Addresses.Select(a => (JsonNode?)a).ToArray()) });
             case "/api/keys":
-                var prefix = ctx.Request.Query["prefix"].ToString();
-                var contains = ctx.Request.Query["contains"].ToString();
-                var root = Path.Combine(Folder, device.Account);
-                var keys = Directory.Exists(root)
-                    ? Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-                        .Select(f => Path.GetRelativePath(root, f).Replace(Path.DirectorySeparatorChar, '/'))
-                        .Where(k => k.StartsWith(prefix, StringComparison.Ordinal) && k.Contains(contains, StringComparison.Ordinal))
-                    : [];
-                return Results.Text(string.Concat(keys.Select(k => k + "\n")));
+                return StubHost.Keys(Path.Combine(Folder, device.Account),
+                    ctx.Request.Query["prefix"].ToString(), ctx.Request.Query["contains"].ToString());
         }
         if (path.StartsWith("/api/objects/"))
         {
             var key = path["/api/objects/".Length..];
-            if (key.Split('/').Any(p => p is "" or "." or "..")) return Error(400, "Ungültiger Schlüssel.");
-            var file = Path.Combine([Folder, device.Account, .. key.Split('/')]);
+            if (StubHost.PathFor(Path.Combine(Folder, device.Account), key) is not { } file) return Error(400, "Ungültiger Schlüssel.");
             if (ctx.Request.Method == "PUT")
             {
                 // Each device writes under its own prefix only.
@@ -265,5 +257,5 @@ public sealed class PortalStub : IAsyncDisposable
         catch (Exception e) when (e is IOException or WebSocketException or SocketException) { }
     }
 
-    private static IResult Error(int status, string message) => GraphStub.Json(new JsonObject { ["error"] = message }, status);
+    private static IResult Error(int status, string message) => StubHost.Error(status, message);
 }
