@@ -66,6 +66,9 @@ public sealed class AgentStub : IAsyncDisposable
         return stub;
     }
 
+    /// <summary>Completes when the host is told to stop (Ctrl+C when started by hand).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 
     private static async Task<byte[]> ReadBody(HttpContext ctx)

@@ -61,6 +61,9 @@ public sealed class PortalStub : IAsyncDisposable
         return stub;
     }
 
+    /// <summary>Completes when the host is told to stop (Ctrl+C when started by hand).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 
     /// <summary>A pairing code for the account, as the portal shows it to its user.</summary>

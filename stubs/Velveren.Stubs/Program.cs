@@ -22,7 +22,7 @@ switch (kind)
         {
             Console.WriteLine($"Vault Agent: {agent.Url}  Kopplungscode: {code}  Ablage: {folder}");
             Console.WriteLine($"VELVEREN_RELEASE_URL={agent.DownloadUrl}/release.json");
-            await Task.Delay(Timeout.Infinite);
+            await agent.WaitForShutdownAsync();
         }
         break;
     case "portal":
@@ -30,7 +30,7 @@ switch (kind)
         {
             Console.WriteLine($"Portal: {portal.Url}  Kopplungscode: {portal.AddPairingCode("kunde@example.test")}");
             Console.WriteLine($"Update-Abfrage: {portal.Url}/api/app-update");
-            await Task.Delay(Timeout.Infinite);
+            await portal.WaitForShutdownAsync();
         }
         break;
     default:
