@@ -55,9 +55,13 @@ public sealed class AgentSetupWizard : ContentControl
             col.Children.Add(Choice(nas.Name + (nas.Guess is { } g ? $" · {g}" : ""), nas.Host, "Agent installieren",
                 () => GoInstall(nas.Host, nas.Guess ?? NasSystem.Other)));
         var address = Ui.DarkTextBox("z. B. 192.168.1.20 oder nas.local", _address, mono: true);
-        address.TextChanged += (_, _) => _address = address.Text.Trim();
         var next = Ui.RaisedButton("Weiter", () => _ = RunAsync("Adresse wird geprüft …", CheckAddressAsync));
         next.IsEnabled = !_busy && _address.Length > 0;
+        address.TextChanged += (_, _) =>
+        {
+            _address = address.Text.Trim();
+            next.IsEnabled = !_busy && _address.Length > 0;
+        };
         col.Children.Add(Ui.FieldLabel("Adresse des NAS"));
         col.Children.Add(address);
         col.Children.Add(next);
@@ -111,20 +115,27 @@ public sealed class AgentSetupWizard : ContentControl
 
     private void GoPair(string server)
     {
-        (_server, _step, _error) = (server, Step.Pair, null);
+        _server = server;
+        _step = Step.Pair;
+        _error = null;
         Build();
     }
 
     private void GoInstall(string host, NasSystem system)
     {
-        (_address, _system, _step, _error) = (host, system, Step.Install, null);
+        _address = host;
+        _system = system;
+        _step = Step.Install;
+        _error = null;
         Build();
     }
 
     /// <summary>Runs one step in the background; its errors are shown, never thrown.</summary>
     private async Task RunAsync(string progress, Func<Task> work)
     {
-        (_busy, _progress, _error) = (true, progress, null);
+        _busy = true;
+        _progress = progress;
+        _error = null;
         Build();
         try { await work(); }
         catch (Exception e) { _error = e.Message; }
