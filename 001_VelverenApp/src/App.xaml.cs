@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Velveren.Core;
 using Microsoft.UI.Xaml;
+using Microsoft.Windows.AppNotifications;
 
 namespace Velveren.App
 {
@@ -16,6 +17,7 @@ namespace Velveren.App
 
         protected override void OnLaunched(LaunchActivatedEventArgs args)
         {
+            AppNotificationManager.Default.Register();
             MainWindow = new MainWindow();
             MainWindow.Activate();
         }
