@@ -11,7 +11,7 @@ namespace Velveren.App;
 /// Darstellung, Import), Microsoft 365 (App-Registrierung) und „Velveren-Konto“ (Kopplung mit dem
 /// Portal, Lizenzschlüssel, Recovery-Code).
 /// </summary>
-public sealed class SettingsSheet : ContentControl, IRefreshable
+public sealed class SettingsSheet : ContentControl
 {
     private readonly MainWindow _window;
     private AppState State => _window.State;
@@ -19,7 +19,7 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
     private readonly List<ServerLocation> _servers;
     private string _excludesText;
     private bool _notifyAuto, _launchAtLogin;
-    private string _m365ClientId, _m365RedirectUri;
+    private string _m365ClientId;
     private string _appearance = AppState.Prefs.Load().Appearance;
     private string _cloudServer = "", _cloudCode = "", _licenseKey = "";
     private bool _busy;
@@ -37,11 +37,8 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
         _notifyAuto = s.NotifyAuto;
         _launchAtLogin = s.LaunchAtLogin;
         _m365ClientId = s.M365App.ClientId;
-        _m365RedirectUri = s.M365App.RedirectUri;
         Build();
     }
-
-    public void RefreshFromState() => Build();
 
     private void Build()
     {
@@ -91,6 +88,7 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
             prefs.Save();
             Theme.Apply(_appearance);
             _window.OnThemeChanged();
+            Build();
         });
 
         return Ui.VStack(18,
@@ -109,11 +107,9 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
     {
         var client = Ui.DarkTextBox("Anwendungs-ID (Client-ID)", _m365ClientId, mono: true);
         client.TextChanged += (_, _) => _m365ClientId = client.Text.Trim();
-        var redirect = Ui.DarkTextBox("Umleitungs-URI", _m365RedirectUri, mono: true);
-        redirect.TextChanged += (_, _) => _m365RedirectUri = redirect.Text.Trim();
         return Ui.Inset(Ui.VStack(10, Ui.SectionTitle("App-Registrierung"),
             Ui.Label("Mit dieser App meldet sich der Administrator bei „Mit Microsoft 365 verbinden“ an; Projekte ohne eigene Client-ID erben sie.", 11.5, Ui.MutedColor, wrap: true),
-            Ui.FieldLabel("Client-ID"), client, Ui.FieldLabel("Umleitungs-URI"), redirect));
+            Ui.FieldLabel("Client-ID"), client));
     }
 
     private FrameworkElement AccountTab()
@@ -166,9 +162,15 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
         try
         {
             await State.CloudPairAsync(_cloudServer, _cloudCode);
-            (_message, _messageIsError, _cloudCode) = ("Dieser PC ist jetzt mit dem Konto gekoppelt.", false, "");
+            _message = "Dieser PC ist jetzt mit dem Konto gekoppelt.";
+            _messageIsError = false;
+            _cloudCode = "";
         }
-        catch (Exception e) { (_message, _messageIsError) = (e.Message, true); }
+        catch (Exception e)
+        {
+            _message = e.Message;
+            _messageIsError = true;
+        }
         _busy = false;
         Build();
     }
@@ -178,9 +180,15 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
         try
         {
             State.ApplyLicense(_licenseKey);
-            (_message, _messageIsError, _licenseKey) = ("Lizenz übernommen.", false, "");
+            _message = "Lizenz übernommen.";
+            _messageIsError = false;
+            _licenseKey = "";
         }
-        catch (Exception e) { (_message, _messageIsError) = (e.Message, true); }
+        catch (Exception e)
+        {
+            _message = e.Message;
+            _messageIsError = true;
+        }
         Build();
     }
 
@@ -193,9 +201,14 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
         try
         {
             var count = State.ImportLegacyConfig(file.Path);
-            (_message, _messageIsError) = ($"{count} Projekt{(count == 1 ? "" : "e")} übernommen.", false);
+            _message = $"{count} Projekt{(count == 1 ? "" : "e")} übernommen.";
+            _messageIsError = false;
         }
-        catch (Exception e) { (_message, _messageIsError) = ("Import fehlgeschlagen: " + e.Message, true); }
+        catch (Exception e)
+        {
+            _message = "Import fehlgeschlagen: " + e.Message;
+            _messageIsError = true;
+        }
         Build();
     }
 
@@ -207,7 +220,7 @@ public sealed class SettingsSheet : ContentControl, IRefreshable
             DefaultExcludes = _excludesText.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList(),
             NotifyAuto = _notifyAuto,
             LaunchAtLogin = _launchAtLogin,
-            M365App = new M365AppSettings { ClientId = _m365ClientId, RedirectUri = _m365RedirectUri },
+            M365App = new M365AppSettings { ClientId = _m365ClientId, RedirectUri = State.Config.Settings.M365App.RedirectUri },
         });
         _window.CloseSheet();
     }
