@@ -54,7 +54,8 @@ public sealed class RestoreFileBrowser : UserControl
         foreach (var folder in folders)
         {
             var size = inFolder.Where(f => f.Path.StartsWith(folder, StringComparison.Ordinal)).Sum(f => f.Size);
-            var open = new HyperlinkButton { Content = "📁 " + NameOf(folder), Padding = new Thickness(2, 0, 2, 0) };
+            var icon = new FontIcon { Glyph = "\uE8B7", FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+            var open = new HyperlinkButton { Content = Ui.HStack(6, icon, new TextBlock { Text = NameOf(folder) }), Padding = new Thickness(2, 0, 2, 0) };
             open.Click += (_, _) => Open(folder);
             rows.Children.Add(Row(folder, open, size, null));
         }
