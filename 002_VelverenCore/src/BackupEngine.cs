@@ -117,6 +117,8 @@ public static class BackupEngine
         var files = new List<CollectedFile>();
         long total = 0;
         var sourceFull = Path.GetFullPath(source);
+        // A source given with a trailing separator, or a drive root, already ends in one.
+        var sourcePrefix = Path.EndsInDirectorySeparator(sourceFull) ? sourceFull : sourceFull + Path.DirectorySeparatorChar;
 
         void Walk(string dir)
         {
@@ -156,8 +158,8 @@ public static class BackupEngine
                     var full = Path.GetFullPath(f.FullName);
                     // Path relative to the source root; falls back to the bare file name when the
                     // file is not under it.
-                    var rel = full.StartsWith(sourceFull + Path.DirectorySeparatorChar, StringComparison.Ordinal)
-                        ? full[(sourceFull.Length + 1)..]
+                    var rel = full.StartsWith(sourcePrefix, StringComparison.Ordinal)
+                        ? full[sourcePrefix.Length..]
                         : f.Name;
                     // Zip entry names use forward slashes.
                     files.Add(new CollectedFile(full, rel.Replace(Path.DirectorySeparatorChar, '/'), size));
@@ -196,8 +198,8 @@ public static class BackupEngine
                 {
                     bool plain = PlainVersionRegex.IsMatch(lower);
                     // Keeps only entries named after the base name, or bare folders like "v3";
-                    // "Site_v12.zip" yields version 12.
-                    if (lower.StartsWith(baseLower) || plain)
+                    // "Site_v12.zip" yields version 12, "Site2_v12.zip" belongs to another project.
+                    if (lower[..match.Index] == baseLower || plain)
                     {
                         long size; DateTimeOffset modified;
                         try
@@ -327,11 +329,12 @@ public static class BackupEngine
             throw new BackupException($"{zipName} existiert bereits. Version erhoehen oder Ueberschreiben waehlen.");
 
         progress(new BackupProgress(BackupPhase.Scan, "Dateien werden gezählt", Label: label));
-        var skip = new HashSet<string>();
+        var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var sourceRoot = Path.GetFullPath(sourcePath);
-        var targetFull = Path.GetFullPath(targetPath);
+        var targetFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetPath));
         // Skips the target folder when it lies inside the source, so the walk never packs earlier
-        // backups into the new archive.
+        // backups into the new archive. The target loses a trailing separator so it equals the
+        // walked folder path, and the set ignores case like the check below.
         if (targetFull.StartsWith(sourceRoot, StringComparison.OrdinalIgnoreCase)) skip.Add(targetFull);
         CheckCancel();
         var (files, total) = CollectFiles(sourcePath, project.Excludes, skip, isCancelled);

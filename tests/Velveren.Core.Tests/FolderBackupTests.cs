@@ -23,6 +23,9 @@ public class FolderBackupTests
         var target = Directory.CreateDirectory(dir["target"]).FullName;
         var project = new Project { Name = "Meine Daten", KeepVersions = 2 };
         var phases = new List<BackupProgress>();
+        // Another project in the same folder whose base name starts with this one's.
+        Run(new Project { Name = "Meine Daten Alt", KeepVersions = 2 }, source, target);
+        Run(new Project { Name = "Meine Daten Alt", KeepVersions = 2 }, source, target);
 
         var first = Run(project, source, target, seen: phases);
         Run(project, source, target);
@@ -32,8 +35,8 @@ public class FolderBackupTests
         Assert.Equal(BackupPhase.Done, phases[^1].Phase);
         Assert.Equal(3, third.Version);
         Assert.Equal(1, third.Pruned);
-        Assert.Equal(["Meine-Daten_v2.zip", "Meine-Daten_v3.zip"],
-            Directory.GetFiles(target).Select(f => Path.GetFileName(f)!).Order().ToArray());
+        Assert.Equal(["Meine-Daten-Alt_v1.zip", "Meine-Daten-Alt_v2.zip", "Meine-Daten_v2.zip", "Meine-Daten_v3.zip"],
+            Directory.GetFiles(target).Select(f => Path.GetFileName(f)!).Order(StringComparer.Ordinal).ToArray());
         var entries = ZipRestore.List(third.Path!).Select(e => e.Path).Order().ToArray();
         Assert.Equal(["Meine-Daten/a.txt", "Meine-Daten/sub/b.txt"], entries);
     }
@@ -65,6 +68,11 @@ public class FolderBackupTests
         Run(project, source, target);
         var second = Run(project, source, target);
         Assert.DoesNotContain(ZipRestore.List(second.Path!), e => e.Path.Contains("backups"));
+
+        // Both paths given with a trailing separator: the folders inside the ZIP stay, and the
+        // target is still left out.
+        var third = Run(project, source + Path.DirectorySeparatorChar, target + Path.DirectorySeparatorChar);
+        Assert.Equal(["P/a.txt", "P/sub/b.txt"], ZipRestore.List(third.Path!).Select(e => e.Path).Order().ToArray());
     }
 
     [Fact]

@@ -90,6 +90,11 @@ public class SnapshotTests
         File.WriteAllBytes(chunk, bytes);
         await Assert.ThrowsAsync<BackupException>(() => engine.RestoreAsync(point, dir["tampered"], new HashSet<string> { "big.bin" }));
         Assert.False(File.Exists(dir["tampered/big.bin"]));
+        // A file already at the destination stays as it was.
+        dir.Write("kept/big.bin", "bisher");
+        await Assert.ThrowsAsync<BackupException>(() => engine.RestoreAsync(point, dir["kept"], new HashSet<string> { "big.bin" }));
+        Assert.Equal(["big.bin"], Directory.GetFiles(dir["kept"]).Select(f => Path.GetFileName(f)!).ToArray());
+        Assert.Equal("bisher", File.ReadAllText(dir["kept/big.bin"]));
     }
 
     [Fact]

@@ -413,17 +413,21 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
     /// read and write them to <paramref name="target"/>.
     ///
     /// A checksum mismatch aborts with an error: a broken repository has to
-    /// stop, never half-materialise, so the broken file is removed again.
+    /// stop, never half-materialise. The file is written beside the target and
+    /// moved into place only once verified, so a broken, cancelled or failed
+    /// file is removed again and a file already at the target stays untouched.
     /// </summary>
     private async Task FetchFileAsync(ChunkReader reader, CloudManifest.ManifestFile file,
         string target, Func<bool> isCancelled, Action<long> written)
     {
-        try { await WriteFileAsync(reader, file, target, isCancelled, written); }
-        catch (Core.BackupException)
+        var part = target + "." + Guid.NewGuid().ToString("N")[..8] + ".part";
+        try { await WriteFileAsync(reader, file, part, isCancelled, written); }
+        catch
         {
-            File.Delete(target);
+            File.Delete(part);
             throw;
         }
+        File.Move(part, target, true);
     }
 
     private async Task WriteFileAsync(ChunkReader reader, CloudManifest.ManifestFile file,
