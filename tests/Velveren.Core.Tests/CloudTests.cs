@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Velveren.Core.Cloud;
 using Velveren.Stubs;
@@ -150,6 +152,29 @@ public class CloudTests : IAsyncLifetime
         using var store = new AgentStore(pairing with { Server = "https://127.0.0.1:1" }, transport: relay);
         Assert.Equal(1, (await store.StatusAsync()).PairedDevices);
         Assert.True(store.ViaRelay);
+
+        // A local client that half-closes after its request still gets the vault's whole reply.
+        var vault = new TcpListener(IPAddress.Loopback, 0);
+        vault.Start();
+        _portal.Devices.Single(d => d.Id == registration.DeviceId).RelayTarget = $"127.0.0.1:{((IPEndPoint)vault.LocalEndpoint).Port}";
+        var answer = Task.Run(async () =>
+        {
+            using var peer = await vault.AcceptTcpClientAsync();
+            var stream = peer.GetStream();
+            await stream.CopyToAsync(Stream.Null);
+            await stream.WriteAsync("Antwort "u8.ToArray());
+            await Task.Delay(200);
+            await stream.WriteAsync("in zwei Teilen"u8.ToArray());
+        });
+        using var local = new TcpClient();
+        await local.ConnectAsync(IPAddress.Loopback, new Uri(relay.LocalAddress!).Port);
+        var request = local.GetStream();
+        await request.WriteAsync("Anfrage"u8.ToArray());
+        local.Client.Shutdown(SocketShutdown.Send);
+        var reply = await new StreamReader(request).ReadToEndAsync();
+        await answer;
+        vault.Stop();
+        Assert.Equal("Antwort in zwei Teilen", reply);
     }
 
     [Fact]

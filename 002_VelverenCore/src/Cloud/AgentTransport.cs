@@ -243,7 +243,9 @@ public sealed partial class RelayTransport : IAgentTransport, IDisposable
     private static async Task PumpWsToTcpAsync(ClientWebSocket ws, NetworkStream tcp)
     {
         var buffer = new byte[65536];
-        while (ws.State == WebSocketState.Open)
+        // Receiving goes on after the local side's half-close (CloseSent), so the rest of the
+        // vault's reply still reaches the local client.
+        while (ws.State is WebSocketState.Open or WebSocketState.CloseSent)
         {
             var result = await ws.ReceiveAsync(buffer, CancellationToken.None);
             // A close frame ends the copy without closing the TCP stream here.
