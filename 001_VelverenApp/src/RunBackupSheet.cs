@@ -406,6 +406,8 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
             {
                 panel.Children.Add(Label($"{res.Files ?? 0} Dateien · {Fmt.Speed(size, secs)}", 11.5, MutedColor, mono: true));
             }
+            // Files that could not be read are named, so a run that left some out does not pass as complete.
+            if (res.Message is { } note) panel.Children.Add(Label(note, 11.5, WarnColor, wrap: true));
             // Singular/plural: 1 gives "Version", more gives "Versionen".
             if (res.Pruned is { } pruned && pruned > 0)
             {

@@ -355,6 +355,7 @@ public static class BackupEngine
             };
             // The archive is built in the local temp folder first, so the share only receives one
             // sequential copy.
+            int skipped = 0;
             using (var stream = new FileStream(tempZip, FileMode.Create, FileAccess.Write))
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
             {
@@ -364,11 +365,11 @@ public static class BackupEngine
                 {
                     CheckCancel();
                     // Entry names sit under a folder named after the base name. Unreadable files
-                    // are skipped and their bytes are not added, so DoneBytes can end below
-                    // TotalBytes.
+                    // are skipped and counted, and their bytes are not added, so DoneBytes can end
+                    // below TotalBytes.
                     try { zip.CreateEntryFromFile(full, baseName + "/" + rel, lvl); }
-                    catch (IOException) { continue; }
-                    catch (UnauthorizedAccessException) { continue; }
+                    catch (IOException) { skipped++; continue; }
+                    catch (UnauthorizedAccessException) { skipped++; continue; }
                     done += size;
                     progress(new BackupProgress(BackupPhase.Zip, $"{files.Count} Dateien werden gepackt",
                         DoneBytes: done, TotalBytes: total, CurrentFile: rel, Label: label));
@@ -423,10 +424,11 @@ public static class BackupEngine
                 Version = version,
                 Path = zipPath,
                 Size = zipSize,
-                Files = files.Count,
+                Files = files.Count - skipped,
                 Seconds = Math.Round(seconds * 10, MidpointRounding.AwayFromZero) / 10,
                 Auto = auto,
                 Pruned = pruned,
+                Message = skipped > 0 ? $"{skipped} Dateien nicht lesbar (gesperrt?) und nicht gesichert" : null,
             };
             progress(new BackupProgress(BackupPhase.Done, zipName + " gesichert (" + Fmt.HumanSize(zipSize) + ")",
                 DoneBytes: zipSize, TotalBytes: zipSize, Label: label));

@@ -41,10 +41,19 @@ internal sealed class ConcurrentObjectWriter : IAsyncDisposable
         await _slots.WaitAsync().ConfigureAwait(false);
 
         // The byte budget may hold work back further, but memory must always be able to move: if nothing is
-        // in flight, an oversized batch is admitted rather than waiting forever.
-        while (Volatile.Read(ref _bytesInFlight) > 0 &&
-               Volatile.Read(ref _bytesInFlight) + bytes > _maxBytesInFlight)
-            await DrainOneAsync().ConfigureAwait(false);
+        // in flight, an oversized batch is admitted rather than waiting forever. An earlier upload's
+        // error surfacing here gives the lane back.
+        try
+        {
+            while (Volatile.Read(ref _bytesInFlight) > 0 &&
+                   Volatile.Read(ref _bytesInFlight) + bytes > _maxBytesInFlight)
+                await DrainOneAsync().ConfigureAwait(false);
+        }
+        catch
+        {
+            _slots.Release();
+            throw;
+        }
 
         // Bytes are counted before the task starts, and RunAsync subtracts the same total in its
         // finally, so failed uploads also release their budget.

@@ -256,6 +256,7 @@ public static class M365Drives {
   /// </summary>
   public static List<(string Name, string Path)> BackedUpDrives(string target) {
     var root = Path.GetFullPath(target);
+    var rootWithSep = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
     var result = new List<(string Name, string Path)>();
     IEnumerable<string> manifests;
     try {
@@ -275,8 +276,8 @@ public static class M365Drives {
       var dir = Path.GetDirectoryName(file)!;
       // The name is the folder path relative to the target. For example, target /t and folder
       // /t/a/b give "a/b". When the folder is the target itself, its own name is used.
-      var name = dir.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal)
-          ? dir[(root.Length + 1)..].Replace(Path.DirectorySeparatorChar, '/') : Path.GetFileName(dir);
+      var name = dir.StartsWith(rootWithSep, StringComparison.Ordinal)
+          ? dir[rootWithSep.Length..].Replace(Path.DirectorySeparatorChar, '/') : Path.GetFileName(dir);
       result.Add((name, dir));
     }
     return result.OrderBy(r => r.Name, StringComparer.Ordinal).ToList();

@@ -138,9 +138,9 @@ public static class M365Restore
         var root = Path.Combine(destination, M365Engine.SafeName(mailbox, "unbenannt"));
         int written = 0, missing = 0;
         long bytes = 0;
-        // Names are tracked only within this call; files already on disk from earlier exports are
-        // overwritten.
-        var used = new HashSet<string>();
+        // Names are tracked per target folder, ignoring case, only within this call; files already
+        // on disk from earlier exports are overwritten.
+        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var record in items)
         {
             if (isCancelled != null && isCancelled()) throw new BackupCancelledException();
@@ -159,12 +159,12 @@ public static class M365Restore
             var fileBase = baseName;
             var k = 2;
             // Three messages with the same name in one folder become "X", "X 2" and "X 3".
-            while (used.Contains(record.Folder + "|" + fileBase))
+            while (used.Contains(dir + "|" + fileBase))
             {
                 fileBase = baseName + " " + k;
                 k++;
             }
-            used.Add(record.Folder + "|" + fileBase);
+            used.Add(dir + "|" + fileBase);
             File.WriteAllBytes(Path.Combine(dir, fileBase + ".eml"), data);
             written++;
             // Counts the normalized size actually written, not the blob size.

@@ -207,6 +207,7 @@ public static class M365Teams
     public static List<(string, string)> BackedUpScopes(string target)
     {
         var root = Path.GetFullPath(target);
+        var rootWithSep = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
         var scopes = new List<(string, string)>();
         IEnumerable<string> files;
         try { files = Directory.EnumerateFiles(root, "manifest.json", SearchOption.AllDirectories); }
@@ -218,8 +219,8 @@ public static class M365Teams
             catch { /* unlesbares Manifest → übersprungen */ }
             if (manifest is null || manifest.Str("since") is null || manifest.Obj("channels") is null) continue;
             var dir = Path.GetDirectoryName(file)!;
-            var rel = dir.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal)
-                ? dir[(root.Length + 1)..].Replace(Path.DirectorySeparatorChar, '/')
+            var rel = dir.StartsWith(rootWithSep, StringComparison.Ordinal)
+                ? dir[rootWithSep.Length..].Replace(Path.DirectorySeparatorChar, '/')
                 : Path.GetFileName(dir);
             scopes.Add((rel, dir));
         }
