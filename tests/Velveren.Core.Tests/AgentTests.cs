@@ -144,6 +144,15 @@ public class AgentTests
         closed.Stop();
         using var ssh = new SshNetCommandRunner("127.0.0.1", "admin", "pw", port);
         Assert.Contains("Keine SSH-Verbindung", (await Assert.ThrowsAsync<BackupException>(() => ssh.RunAsync("uname -m"))).Message);
+
+        // The NAS's key from the first connection holds: a reconnect that meets another key stops.
+        var first = NasSshServer.Start(Nas(), "admin", "pw");
+        using var overSsh = new SshNetCommandRunner("127.0.0.1", "admin", "pw", first.Port);
+        Assert.Equal((0, "x86_64\n"), await overSsh.RunAsync("uname -m"));
+        first.Dispose();
+        Assert.Contains("Keine SSH-Verbindung", (await Assert.ThrowsAsync<BackupException>(() => overSsh.RunAsync("uname -m"))).Message);
+        using var impostor = NasSshServer.Start(Nas(), "admin", "pw", first.Port);
+        Assert.Contains("anderen SSH-Schlüssel", (await Assert.ThrowsAsync<BackupException>(() => overSsh.RunAsync("uname -m"))).Message);
     }
 
     [Fact]

@@ -191,6 +191,7 @@ public sealed class SshNetCommandRunner(string host, string user, string passwor
     private readonly string _user = user;
     private readonly string _password = password;
     private Renci.SshNet.SshClient? _client;
+    private string? _hostKey;
     private readonly object _lock = new();
 
     public Task<(int ExitCode, string Output)> RunAsync(string command)
@@ -245,7 +246,17 @@ public sealed class SshNetCommandRunner(string host, string user, string passwor
             var client = new Renci.SshNet.SshClient(new Renci.SshNet.ConnectionInfo(_host, _port, _user,
                 new Renci.SshNet.PasswordAuthenticationMethod(_user, _password))
             { Timeout = TimeSpan.FromSeconds(10) });
-            client.Connect();
+            // The NAS's host key from the first connection is kept, so a reconnect that meets
+            // another key stops before the password is sent and commands run elsewhere.
+            var trusted = true;
+            client.HostKeyReceived += (_, e) => e.CanTrust = trusted = (_hostKey ??= e.FingerPrintSHA256) == e.FingerPrintSHA256;
+            try { client.Connect(); }
+            catch (Renci.SshNet.Common.SshConnectionException) when (!trusted)
+            {
+                client.Dispose();
+                throw new BackupException(
+                    $"{_host} meldet sich mit einem anderen SSH-Schlüssel als zuvor – die Installation wurde abgebrochen, damit das Passwort an kein fremdes Gerät geht.");
+            }
             _client = client;
             return client;
         }
