@@ -777,7 +777,17 @@ public sealed class AppState
         }
         CloudVault? vault;
         try { vault = EnsureVault(); }
-        catch { return; }
+        catch
+        {
+            // Without the key no mirror runs; the history says so, as for the snapshot run.
+            Store.AppendHistory(new HistoryEntry
+            {
+                State = RunState.Error, Label = "Cloud", Auto = auto,
+                Message = "Der Master-Key konnte nicht erzeugt/geladen werden.",
+            }, project.Id, Config);
+            Notify();
+            return;
+        }
 
         var flag = new CancelFlag();
         _cancelFlags[project.Id] = flag;
@@ -901,7 +911,7 @@ public sealed class AppState
         {
             // A URI with no explicit port falls back to 8080. The agent is added only when its
             // host is not already among the probed shares.
-            var reachable = await Reachability.ProbeAsync(vaultUri.Host, vaultUri.Port > 0 ? vaultUri.Port : 8080);
+            var reachable = await Reachability.ProbeAsync(vaultUri.Host, vaultUri.IsDefaultPort ? 8080 : vaultUri.Port);
             var label = string.IsNullOrWhiteSpace(pairing.AgentName) ? "Mein NAS" : pairing.AgentName;
             status.Add(new ServerStatus("vault-agent", label, vaultUri.Host, reachable));
         }

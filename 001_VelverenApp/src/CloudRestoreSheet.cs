@@ -85,8 +85,14 @@ public sealed class CloudRestoreSheet : ContentControl
             body = spinner;
         }
         else if (_refs.Count == 0)
-            body = Ui.Label("Keine Cloud-Sicherungen gefunden. Nach dem nächsten Backup-Lauf mit aktiviertem Cloud-Spiegel erscheint hier die erste Sicherung.",
-                12.5, Ui.MutedColor, wrap: true);
+        {
+            // A failed listing also ends here, so its error is shown below the text.
+            var empty = Ui.VStack(8, Ui.Label("Keine Cloud-Sicherungen gefunden. Nach dem nächsten Backup-Lauf mit aktiviertem Cloud-Spiegel erscheint hier die erste Sicherung.",
+                12.5, Ui.MutedColor, wrap: true));
+            if (_error is not null)
+                empty.Children.Add(Ui.Label(_error, 12.5, Ui.BadColor, wrap: true));
+            body = empty;
+        }
         else
             body = MainContent();
 
@@ -122,10 +128,16 @@ public sealed class CloudRestoreSheet : ContentControl
         split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         split.Children.Add(BackupList());
         // The browser is created once and reused across rebuilds so it keeps its state; it shares
-        // the _selection set, so checkbox changes land here directly.
-        _browser ??= new RestoreFileBrowser(_selection,
-            FetchForPreview,
-            () => Build());
+        // the _selection set, so checkbox changes land here directly. A new browser gets the files
+        // of the backup selected before it existed, and the reused one leaves the previous grid.
+        if (_browser is null)
+        {
+            _browser = new RestoreFileBrowser(_selection,
+                FetchForPreview,
+                () => Build());
+            _browser.SetFiles(_flatFiles);
+        }
+        (_browser.Parent as Panel)?.Children.Remove(_browser);
         Grid.SetColumn(_browser, 1);
         split.Children.Add(_browser);
         grid.Children.Add(split);

@@ -81,8 +81,9 @@ public sealed class M365RestoreSheet : ContentControl
         VerticalContentAlignment = VerticalAlignment.Stretch;
         Build();
         // Fire-and-forget: Build has already run, so the sheet appears at once with the spinner.
-        // LoadAsync switches back to the dispatcher before touching any state.
-        _ = LoadAsync();
+        // LoadAsync switches back to the dispatcher before touching any state; a failure ends the
+        // spinner with its message.
+        _ = LoadAsync().ContinueWith(ShowFailure, TaskContinuationOptions.OnlyOnFaulted);
         // Errors are swallowed. A preview file still open in another program, or a folder that was
         // never created, must not break closing the sheet.
         Unloaded += (_, _) => { try { Directory.Delete(_tempDir, recursive: true); } catch { } };
@@ -450,9 +451,15 @@ public sealed class M365RestoreSheet : ContentControl
             header.Children.Add(none);
         }
         var search = DarkTextBox("Suchen (Betreff, Absender) …", _search);
-        search.TextChanged += (_, _) => { _search = search.Text; Build(); };
         var list = VStack(1);
-        foreach (var message in FilteredMessages) list.Children.Add(MessageRow(message));
+        // Typing refills only the list, so the search box keeps its focus.
+        void Fill()
+        {
+            list.Children.Clear();
+            foreach (var message in FilteredMessages) list.Children.Add(MessageRow(message));
+        }
+        search.TextChanged += (_, _) => { _search = search.Text; Fill(); };
+        Fill();
         return VStack(6, header, search, FramedList(list));
     }
 
@@ -471,10 +478,10 @@ public sealed class M365RestoreSheet : ContentControl
                 VerticalAlignment = VerticalAlignment.Center,
             };
             string captured = message.Id;
-            // Unlike folder checks, this does not call Build, so the count in ControlsRow and the
-            // run button's enabled state refresh only on the next rebuild.
-            check.Checked += (_, _) => _messageSelection.Add(captured);
-            check.Unchecked += (_, _) => _messageSelection.Remove(captured);
+            // Like folder checks, message checks rebuild the sheet so that the count in ControlsRow
+            // and the run button's enabled state follow immediately.
+            check.Checked += (_, _) => { _messageSelection.Add(captured); Build(); };
+            check.Unchecked += (_, _) => { _messageSelection.Remove(captured); Build(); };
             row.Children.Add(check);
         }
         var subject = HStack(6, Label(message.Subject.Length == 0 ? "(Ohne Betreff)" : message.Subject,
@@ -528,6 +535,8 @@ public sealed class M365RestoreSheet : ContentControl
         // praegt, was wiederhergestellt wird (leer = alles).
         _driveBrowser ??= new RestoreFileBrowser(_driveSelection,
             FetchDrivePreview, () => Build());
+        // The reused browser leaves the panel of the previous build first.
+        (_driveBrowser.Parent as Panel)?.Children.Remove(_driveBrowser);
         _driveBrowser.Height = 280;
         if (_driveFiles.Count == 0) LoadDriveFiles();
 
@@ -555,7 +564,7 @@ public sealed class M365RestoreSheet : ContentControl
             // Listing runs off the UI thread; the result is applied on the dispatcher because the
             // browser is a UI element.
             DispatcherQueue.TryEnqueue(() => { _driveFiles = files; _driveBrowser?.SetFiles(files); });
-        });
+        }).ContinueWith(ShowFailure, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     // Vorschau einer Datei: aus dem Speicher in einen temporären Ordner kopieren
@@ -812,6 +821,8 @@ public sealed class M365RestoreSheet : ContentControl
             var messages = ListMessages(target, mailbox);
             DispatcherQueue.TryEnqueue(() =>
             {
+                // The load of a mailbox that is no longer selected is dropped.
+                if (mailbox != _selectedMailbox) return;
                 _folders = summaries;
                 _messages = messages;
                 // Selections refer to folder paths and message ids of the previous mailbox, so
@@ -824,8 +835,16 @@ public sealed class M365RestoreSheet : ContentControl
                 _search = "";
                 Build();
             });
-        });
+        }).ContinueWith(ShowFailure, TaskContinuationOptions.OnlyOnFaulted);
     }
+
+    /// <summary>Shows the error of a failed background load instead of letting it vanish.</summary>
+    private void ShowFailure(Task failed) => DispatcherQueue.TryEnqueue(() =>
+    {
+        _loading = false;
+        _error = failed.Exception?.InnerException?.Message;
+        Build();
+    });
 
     private void ShowPreview(MessageInfo message)
     {

@@ -132,6 +132,9 @@ public sealed partial class MainWindow : Window
 
     private Grid BuildHeader()
     {
+        // After a theme change the reused subtitle, nav and badge host leave the old header first.
+        foreach (var reused in new FrameworkElement[] { _subtitle, _nav, _badgeHost })
+            (reused.Parent as Panel)?.Children.Remove(reused);
         var g = new Grid { Padding = new Thickness(24, 13, 24, 13) };
         g.Background = Ui.With(Ui.BgColor, 0.94);
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

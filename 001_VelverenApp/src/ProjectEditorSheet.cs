@@ -503,9 +503,6 @@ public sealed class ProjectEditorSheet : ContentControl
 
         var search = Ui.DarkTextBox("Suchen …", _mailboxFilter);
         search.Width = 200;
-        // Every keystroke rebuilds the sheet to apply the filter. The filter text is kept in a
-        // field so it survives the rebuild.
-        search.TextChanged += (_, _) => { _mailboxFilter = search.Text; Build(); };
         var count = Ui.Label($"{_mailboxSelection.Count} von {_mailboxList.Count + missing.Count} " +
                              "ausgewählt", 11, Ui.DimColor, mono: true);
         count.VerticalAlignment = VerticalAlignment.Center;
@@ -526,34 +523,42 @@ public sealed class ProjectEditorSheet : ContentControl
         var top = Ui.HStack(10, search, count, all, none);
 
         var list = Ui.VStack(6);
-        if (_mailboxList.Count == 0 && missing.Count == 0)
-            list.Children.Add(Ui.Label(_m365Busy ? "Postfachliste wird geladen …" : "Keine Postfächer gefunden – „Verbindung prüfen“ versuchen.", 11.5, Ui.DimColor, wrap: true));
-        foreach (var mb in FilteredMailboxes)
+        // Every keystroke refills only the list to apply the filter, so the search box keeps its
+        // focus. The filter text is kept in a field so it survives a rebuild.
+        void Fill()
         {
-            var label = Ui.HStack(8,
-                Ui.Label(mb.Upn, 12, Ui.TextColor, mono: true),
-                Ui.Label(mb.Name, 11, Ui.DimColor));
-            if (!mb.Enabled) label.Children.Add(Ui.Label("deaktiviert", 9.5, Ui.WarnColor, mono: true));
-            var cb = new CheckBox { Content = label, IsChecked = _mailboxSelection.Contains(mb.Upn), MinWidth = 0 };
-            var upn = mb.Upn;
-            // Checkbox toggles update the set without calling Build. The counter label is
-            // therefore not refreshed until the next rebuild.
-            cb.Checked += (_, _) => _mailboxSelection.Add(upn);
-            cb.Unchecked += (_, _) => _mailboxSelection.Remove(upn);
-            list.Children.Add(cb);
+            list.Children.Clear();
+            if (_mailboxList.Count == 0 && missing.Count == 0)
+                list.Children.Add(Ui.Label(_m365Busy ? "Postfachliste wird geladen …" : "Keine Postfächer gefunden – „Verbindung prüfen“ versuchen.", 11.5, Ui.DimColor, wrap: true));
+            foreach (var mb in FilteredMailboxes)
+            {
+                var label = Ui.HStack(8,
+                    Ui.Label(mb.Upn, 12, Ui.TextColor, mono: true),
+                    Ui.Label(mb.Name, 11, Ui.DimColor));
+                if (!mb.Enabled) label.Children.Add(Ui.Label("deaktiviert", 9.5, Ui.WarnColor, mono: true));
+                var cb = new CheckBox { Content = label, IsChecked = _mailboxSelection.Contains(mb.Upn), MinWidth = 0 };
+                var upn = mb.Upn;
+                // Checkbox toggles update the set without calling Build. The counter label is
+                // therefore not refreshed until the next rebuild.
+                cb.Checked += (_, _) => _mailboxSelection.Add(upn);
+                cb.Unchecked += (_, _) => _mailboxSelection.Remove(upn);
+                list.Children.Add(cb);
+            }
+            foreach (var upn in missing)
+            {
+                // Im Projekt gewählt, im aktuellen Tenant aber nicht gefunden – nicht stillschweigend verlieren.
+                var label = Ui.HStack(8,
+                    Ui.Label(upn, 12, Ui.MutedColor, mono: true),
+                    Ui.Label("nicht mehr im Tenant gefunden", 9.5, Ui.WarnColor));
+                var cb = new CheckBox { Content = label, IsChecked = _mailboxSelection.Contains(upn), MinWidth = 0 };
+                var captured = upn;
+                cb.Checked += (_, _) => _mailboxSelection.Add(captured);
+                cb.Unchecked += (_, _) => _mailboxSelection.Remove(captured);
+                list.Children.Add(cb);
+            }
         }
-        foreach (var upn in missing)
-        {
-            // Im Projekt gewählt, im aktuellen Tenant aber nicht gefunden – nicht stillschweigend verlieren.
-            var label = Ui.HStack(8,
-                Ui.Label(upn, 12, Ui.MutedColor, mono: true),
-                Ui.Label("nicht mehr im Tenant gefunden", 9.5, Ui.WarnColor));
-            var cb = new CheckBox { Content = label, IsChecked = _mailboxSelection.Contains(upn), MinWidth = 0 };
-            var captured = upn;
-            cb.Checked += (_, _) => _mailboxSelection.Add(captured);
-            cb.Unchecked += (_, _) => _mailboxSelection.Remove(captured);
-            list.Children.Add(cb);
-        }
+        search.TextChanged += (_, _) => { _mailboxFilter = search.Text; Fill(); };
+        Fill();
         var scroll = new ScrollViewer
         {
             Content = list,

@@ -130,6 +130,8 @@ public sealed class RestorePickerSheet : ContentControl
         }
         else
             filePane = _browser ??= new RestoreFileBrowser(_selection, FetchForPreview, () => Build());
+        // The reused browser leaves the grid of the previous build first.
+        (filePane.Parent as Panel)?.Children.Remove(filePane);
         Grid.SetColumn(filePane, 1);
         split.Children.Add(filePane);
         grid.Children.Add(split);
@@ -353,6 +355,9 @@ public sealed class RestorePickerSheet : ContentControl
             catch (Exception ex) { error = ex.Message; }
             DispatcherQueue.TryEnqueue(() =>
             {
+                // A list that arrives after another version was picked is dropped; that version's
+                // own load ends the loading state.
+                if (_selectedPointId != point.Id) return;
                 _error = error;
                 _flatFiles = files ?? [];
                 _loadingFiles = false;

@@ -236,21 +236,26 @@ public sealed class RunBackupSheet : ContentControl, IRefreshable
                 var latestLabel = _latest is int l
                     ? $"Aktuell: v{l}"
                     : _targetUnreachable ? "Versionen nicht prüfbar (Ziel offline)" : "Noch keine Version vorhanden";
+                var next = Label("Neu: v" + _versionText, 12.5, AccentColor, bold: true, mono: true);
                 var current = HStack(12, Label(latestLabel, 12.5, MutedColor, mono: true),
-                    Label("→", 12.5, DimColor), Label("Neu: v" + _versionText, 12.5, AccentColor, bold: true, mono: true));
+                    Label("→", 12.5, DimColor), next);
                 var versionBox = DarkTextBox("1", _versionText);
                 versionBox.Width = 110;
-                versionBox.TextChanged += (_, _) => _versionText = versionBox.Text;
                 var fields = HStack(14,
                     VStack(7, FieldLabel("Version"), versionBox));
-                // The overwrite checkbox appears only for a colliding version number; it is
-                // evaluated at build time, so it reflects the text as of the last rebuild.
-                if (VersionExists)
+                // The overwrite checkbox shows only for a colliding version number; typing updates
+                // it and the new version label in place, so the box keeps its focus.
+                var overwrite = DarkCheck("v" + _versionText + " überschreiben", _overwrite, v => _overwrite = v);
+                overwrite.Margin = new Thickness(0, 20, 0, 0);
+                overwrite.Visibility = VersionExists ? Visibility.Visible : Visibility.Collapsed;
+                fields.Children.Add(overwrite);
+                versionBox.TextChanged += (_, _) =>
                 {
-                    var overwrite = DarkCheck("v" + _versionText + " überschreiben", _overwrite, v => _overwrite = v);
-                    overwrite.Margin = new Thickness(0, 20, 0, 0);
-                    fields.Children.Add(overwrite);
-                }
+                    _versionText = versionBox.Text;
+                    next.Text = "Neu: v" + _versionText;
+                    ((TextBlock)overwrite.Content).Text = "v" + _versionText + " überschreiben";
+                    overwrite.Visibility = VersionExists ? Visibility.Visible : Visibility.Collapsed;
+                };
                 inner = VStack(12, current, fields);
             }
             return new Border
