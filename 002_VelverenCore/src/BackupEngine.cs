@@ -353,9 +353,9 @@ public static class BackupEngine
                 CompressionChoice.Max => CompressionLevel.SmallestSize,
                 _ => CompressionLevel.Optimal,
             };
+            int skipped = 0;
             // The archive is built in the local temp folder first, so the share only receives one
             // sequential copy.
-            int skipped = 0;
             using (var stream = new FileStream(tempZip, FileMode.Create, FileAccess.Write))
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
             {
