@@ -361,7 +361,7 @@ public static class BackupEngine
             {
                 long done = 0;
                 // Eintragsname unter dem Basenamen-Ordner im ZIP.
-                foreach (var (full, rel, size) in files.Select(f => (f.FullPath, f.Relative, f.Size)))
+                foreach (var (full, rel, size) in files)
                 {
                     CheckCancel();
                     // Entry names sit under a folder named after the base name. Unreadable files

@@ -327,7 +327,7 @@ public static class ConfigJson
         },
     };
 
-    // MARK: - Lese-Helfer
+    // ---------- Lese-Helfer ----------
 
     private static TEnum ParseEnum<TEnum>(string? raw, Dictionary<TEnum, string> map, TEnum fallback) where TEnum : struct
     {

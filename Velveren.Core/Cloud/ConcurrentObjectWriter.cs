@@ -68,8 +68,8 @@ internal sealed class ConcurrentObjectWriter : IAsyncDisposable
     {
         try
         {
-            foreach (var (key, bytes2) in objects)
-                await _store.PutObjectAsync(key, bytes2).ConfigureAwait(false);
+            foreach (var (key, data) in objects)
+                await _store.PutObjectAsync(key, data).ConfigureAwait(false);
         }
         finally
         {

@@ -48,17 +48,16 @@ public sealed class LocalFolderStore(string root, string deviceId) : IObjectDele
         var dir = Path.GetFullPath(Path.Combine([_base, .. dirParts]));
         var dirPrefix = dirParts.Length == 0 ? "" : string.Join('/', dirParts) + "/";
         if (!Directory.Exists(dir)) return Task.FromResult(keys);
-        var baseFull = dir;
         foreach (var file in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
         {
             // Nur Dateien unterhalb des gelisteten Ordners.
             var fileFull = Path.GetFullPath(file);
-            if (!fileFull.StartsWith(baseFull + Path.DirectorySeparatorChar, StringComparison.Ordinal)) continue;
+            if (!fileFull.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.Ordinal)) continue;
             // Keine Sidecar-/Sperrdateien.
             if (!RepositoryInfo.IsRepositoryObject(Path.GetFileName(fileFull))) continue;
             // Rebuilds the key relative to Velveren with '/' separators. A file at Velveren/dev/x/y
             // listed from dev gives "dev/x/y".
-            var key = dirPrefix + fileFull[(baseFull.Length + 1)..].Replace(Path.DirectorySeparatorChar, '/');
+            var key = dirPrefix + fileFull[(dir.Length + 1)..].Replace(Path.DirectorySeparatorChar, '/');
             if (prefix.Length == 0 || key.StartsWith(prefix, StringComparison.Ordinal))
             {
                 if (contains.Length == 0 || key.Contains(contains, StringComparison.Ordinal))
@@ -112,7 +111,7 @@ public sealed class LocalFolderStore(string root, string deviceId) : IObjectDele
     public async Task<RepositoryInfo?> ReadRepositoryInfoAsync()
     {
         // The format marker sits directly under Velveren, shared by all devices.
-        string path = Path.Combine(_base, "repository.json");
+        string path = Path.Combine(_base, RepositoryInfo.FileName);
         if (!File.Exists(path)) return null;
         // An unreadable marker counts as absent.
         try { return RepositoryInfo.Decode(await File.ReadAllBytesAsync(path)); }
@@ -121,7 +120,7 @@ public sealed class LocalFolderStore(string root, string deviceId) : IObjectDele
 
     public async Task WriteRepositoryInfoAsync(RepositoryInfo info)
     {
-        string path = Path.Combine(_base, "repository.json");
+        string path = Path.Combine(_base, RepositoryInfo.FileName);
         try
         {
             EnsureDirectory(Path.GetDirectoryName(path));
@@ -167,6 +166,6 @@ public sealed class LocalFolderStore(string root, string deviceId) : IObjectDele
         var path = PathFor(fullKey);
         // GetLastWriteTimeUtc does not throw for a missing file, hence the explicit check.
         if (!File.Exists(path)) return Task.FromResult<DateTimeOffset?>(null);
-        return Task.FromResult<DateTimeOffset?>((DateTimeOffset)File.GetLastWriteTimeUtc(path));
+        return Task.FromResult<DateTimeOffset?>(File.GetLastWriteTimeUtc(path));
     }
 }

@@ -114,8 +114,7 @@ public static class SnapshotBuilder
             .ToList();
         // Only the history list is capped at 90; allEntries stays complete so that event detection
         // sees every run.
-        var historyAll = allEntries.Take(90).ToList();
-        var history = historyAll.Select(t => new CloudSnapshot.HistoryItem
+        var history = allEntries.Take(90).Select(t => new CloudSnapshot.HistoryItem
         {
             ProjectName = t.p.Name,
             State = t.e.State.Raw(),

@@ -182,7 +182,7 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
         }
         // One buffer for the whole run: a fresh buffer per chunk would be a
         // large-object-heap allocation each time.
-        var rented = new byte[ChunkSize];
+        var buffer = new byte[ChunkSize];
 
         foreach (var (file, relative, size) in files)
         {
@@ -194,12 +194,10 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
                 && prev.Size == size && Math.Abs(prev.Mtime - mtime) < 0.001
                 && prev.Chunks.Count > 0 && prev.Chunks.All(catalog.Contains))
             {
-                {
-                    built.Add(prev);
-                    doneBytes += size;
-                    progress(new CloudProgress("Sichern", doneBytes, totalBytes, relative));
-                    continue;
-                }
+                built.Add(prev);
+                doneBytes += size;
+                progress(new CloudProgress("Sichern", doneBytes, totalBytes, relative));
+                continue;
             }
             var ids = new List<string>();
             double? firstChunkEntropy = null;
@@ -210,7 +208,7 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
                 while (true)
                 {
                     if (isCancelled()) throw new Core.BackupCancelledException();
-                    int len = await CloudStorage.ReadFullAsync(stream, rented);
+                    int len = await CloudStorage.ReadFullAsync(stream, buffer);
                     // A zero-length read is kept only for the first chunk, so an empty file still
                     // gets one chunk id and one entry in `ids`. For a file that is an exact
                     // multiple of `ChunkSize`, the final full chunk is followed by a zero-length
@@ -218,17 +216,17 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
                     if (len == 0 && ids.Count > 0) break;       // empty file still carries one zero chunk
                     if (ids.Count == 0)
                         // Entropy of the first chunk, for the run-behaviour safeguard.
-                        firstChunkEntropy = AnomalyReport.Entropy(rented.AsSpan(0, len));
-                    fileHash.AppendData(rented.AsSpan(0, len));
+                        firstChunkEntropy = AnomalyReport.Entropy(buffer.AsSpan(0, len));
+                    fileHash.AppendData(buffer.AsSpan(0, len));
                     // One keyed hash per chunk, reused for everything below.
-                    var id = ChunkId(rented.AsSpan(0, len));
+                    var id = ChunkId(buffer.AsSpan(0, len));
                     // Repository packs must not keep the same chunk twice — an empty file
                     // carries a single zero chunk — and a chunk already written this run
                     // does not have to be pushed, just referenced again.
                     if (!catalog.Contains(id) && writtenIds.Add(id))
                     {
                         // One right-sized sealed copy per new chunk.
-                        var data = Seal(rented.AsSpan(0, len).ToArray());
+                        var data = Seal(buffer.AsSpan(0, len).ToArray());
                         // The threshold applies to the sealed size: chunks of 1 MiB (1,048,576
                         // bytes) or more are stored as their own objects, and smaller ones go into
                         // packs.
@@ -256,18 +254,16 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
                 // The whole file size counts as read, which feeds the run-behaviour report's share
                 // of bytes that bypassed the fast path.
                 readBytes += size;
+                if (priorFiles.TryGetValue(relative, out var before) && before.Entropy is { } priorEntropy
+                    && firstChunkEntropy is { } now)
                 {
-                    if (priorFiles.TryGetValue(relative, out var before) && before.Entropy is { } priorEntropy
-                        && firstChunkEntropy is { } now)
-                    {
-                        entropyCompared++;
-                        // A file counts as converted when its first-chunk entropy was below 7.0 in
-                        // the prior snapshot and is now at least 7.9. Only files with an entropy
-                        // value on both sides are compared.
-                        if (priorEntropy < 7.0 && now >= 7.9) largeConverted++;
-                    }
-                    built.Add(new CloudManifest.ManifestFile(relative, size, sha, ids, mtime, firstChunkEntropy));
+                    entropyCompared++;
+                    // A file counts as converted when its first-chunk entropy was below 7.0 in
+                    // the prior snapshot and is now at least 7.9. Only files with an entropy
+                    // value on both sides are compared.
+                    if (priorEntropy < AnomalyReport.Limits.LowEntropy && now >= AnomalyReport.Limits.HighEntropy) largeConverted++;
                 }
+                built.Add(new CloudManifest.ManifestFile(relative, size, sha, ids, mtime, firstChunkEntropy));
             }
             finally
             {
@@ -287,7 +283,7 @@ public sealed class SnapshotEngine(IObjectStore store, CloudVault? vault = null,
         var runId = $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..4].ToLowerInvariant()}";
         var manifest = new CloudManifest
         {
-            Version = 1,
+            Version = CloudManifest.CurrentVersion,
             ProjectId = projectId,
             RunId = runId,
             Label = label,

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace Velveren.Core.M365;
 
-// <summary>Kleiner Graph-Aufrufer für die Delegated-Adapter (Teams).</summary>
+/// <summary>Kleiner Graph-Aufrufer für die Delegated-Adapter (Teams).</summary>
 internal sealed class DelegatedGraph
 {
     private readonly string _token;

@@ -4,8 +4,8 @@ using System.Text;
 
 namespace Velveren.Core.M365;
 
-// <summary>Lokaler Rückkanal für den OAuth-Loopback (RFC 8252): Port 0 → Browser
-// meldet sich am Redirect-URI, Antwortseite „<h2>Anmeldung übernommen</h2>“.</summary>
+/// <summary>Lokaler Rückkanal für den OAuth-Loopback (RFC 8252): Port 0 → Browser
+/// meldet sich am Redirect-URI, Antwortseite „<h2>Anmeldung übernommen</h2>“.</summary>
 internal sealed class LoopbackReceiver : IDisposable
 {
     private readonly TcpListener _listener;

@@ -109,14 +109,13 @@ public static class M365Restore
         }
         const string chars = "0123456789abcdefghijklmnopqrstuvwxyz";
         var sb = new System.Text.StringBuilder();
-        var value = h;
         // do/while yields "0" for a zero hash; the result is 1 to 7 base-36 digits, since 36^7
         // exceeds 2^32.
         do
         {
-            sb.Insert(0, chars[(int)(value % 36)]);
-            value /= 36;
-        } while (value > 0);
+            sb.Insert(0, chars[(int)(h % 36)]);
+            h /= 36;
+        } while (h > 0);
         return sb.ToString();
     }
 

@@ -53,25 +53,24 @@ public static class M365Teams
     internal static async Task<List<JsonObject>> CollectMessagesAsync(GraphClient graph,
         string resource, string since, RateLimiter? limiter, Func<bool> isCancelled)
     {
-        var next = resource;
+        string? next = resource;
         if (since.Length > 0)
         {
             var filter = "lastModifiedDateTime gt " + since;
             next = resource + "?$filter=" + Uri.EscapeDataString(filter);
         }
         var messages = new List<JsonObject>();
-        string? nextRequest = next;
-        while (nextRequest != null)
+        while (next != null)
         {
             if (isCancelled()) throw new BackupCancelledException();
-            var page = await graph.RequestJsonAsync(nextRequest, null, limiter);
+            var page = await graph.RequestJsonAsync(next, null, limiter);
             foreach (var m in page.Arr("value").Objects())
             {
                 if (m.Str("id") == null) continue;
                 if (m.Str("messageType") is string mt && mt != "message") continue;
                 messages.Add(m);
             }
-            nextRequest = page.Str("@odata.nextLink");
+            next = page.Str("@odata.nextLink");
         }
         return messages;
     }
@@ -140,7 +139,8 @@ public static class M365Teams
             tw.Manifest.Channels[cid] = cname;
         if (newSince.Length > 0) tw.Manifest.Since = newSince;
         tw.Manifest.Runs.Insert(0, new TeamsManifest.RunRecord(Fmt.Iso(DateTimeOffset.UtcNow), entries.Count, 0));
-        if (tw.Manifest.Runs.Count > 20) tw.Manifest.Runs.RemoveRange(20, tw.Manifest.Runs.Count - 20);
+        if (tw.Manifest.Runs.Count > TeamsManifest.RunsLimit)
+            tw.Manifest.Runs.RemoveRange(TeamsManifest.RunsLimit, tw.Manifest.Runs.Count - TeamsManifest.RunsLimit);
         tw.Manifest.Save(tw.ManifestPath);
     }
 
