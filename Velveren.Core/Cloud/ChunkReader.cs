@@ -90,7 +90,7 @@ public sealed class ChunkReader
 
     /// <summary>
     /// Holt einen Chunk – regulär im Ganzen, aus einem Pack gezielt genau seinen Bereich. Die Länge bleibt
-    /// ausgenommen: was der Verschlüsselung mitgegeben werden muss, bestimmt Crypto mit dem, was es öffnet,
+    /// ausgenommen: was der Verschlüsselung mitgegeben werden muss, bestimmt CloudVault mit dem, was es öffnet,
     /// nicht der Empfang davor.
     /// </summary>
     public async Task<byte[]> ReadAsync(string chunkId)
