@@ -362,9 +362,8 @@ public sealed class AppState
             if (frozenPairing is not null)
             {
                 agentStore = AgentStoreFor(frozenPairing);
-                var remote = agentStore;
                 var agentVault = project.SnapshotEncrypted ? vault : null;
-                engine = new SnapshotEngine(remote, agentVault);
+                engine = new SnapshotEngine(agentStore, agentVault);
             }
             else engine = SnapshotEngineFor(project.Target, project.SnapshotEncrypted, vault);
             // Das Ziel-Präfix ist im Quellbaum NIE Teil des Quellbilds.
@@ -897,7 +896,7 @@ public sealed class AppState
             var last = History(project.Id).FirstOrDefault();
             if (last is not null && (DateTimeOffset.UtcNow - last.At).TotalHours < interval) continue;
             if (Jobs.GetValueOrDefault(project.Id)?.IsRunning == true) continue;
-            StartBackup(project, (int?)null, false, auto: true);
+            StartBackup(project, null, false, auto: true);
         }
     }
 
@@ -909,9 +908,9 @@ public sealed class AppState
         if (AgentPairing is { } pairing && Uri.TryCreate(pairing.Server, UriKind.Absolute, out var vaultUri) &&
             !status.Any(s => s.Host == vaultUri.Host))
         {
-            // A URI with no explicit port falls back to 8080. The agent is added only when its
+            // A URI with no explicit port falls back to the agent port. The agent is added only when its
             // host is not already among the probed shares.
-            var reachable = await Reachability.ProbeAsync(vaultUri.Host, vaultUri.IsDefaultPort ? 8080 : vaultUri.Port);
+            var reachable = await Reachability.ProbeAsync(vaultUri.Host, vaultUri.IsDefaultPort ? SubnetScan.AgentPort : vaultUri.Port);
             var label = string.IsNullOrWhiteSpace(pairing.AgentName) ? "Mein NAS" : pairing.AgentName;
             status.Add(new ServerStatus("vault-agent", label, vaultUri.Host, reachable));
         }
@@ -1095,13 +1094,13 @@ public sealed class AppState
         {
             try
             {
-                var objOrJson = JsonNode.Parse(System.IO.File.ReadAllText(PathFor()));
+                var json = JsonNode.Parse(System.IO.File.ReadAllText(PathFor()));
                 return new Prefs
                 {
-                    LastEventAt = objOrJson!.Dbl("lastEventAt") ?? 0,
-                    SnapshotDeviceId = objOrJson!.Str("snapshotDeviceId") ?? "",
-                    VolRange = objOrJson!.Str("volRange") ?? "m12",
-                    Appearance = objOrJson!.Str("appearance") ?? "system",
+                    LastEventAt = json.Dbl("lastEventAt") ?? 0,
+                    SnapshotDeviceId = json.Str("snapshotDeviceId") ?? "",
+                    VolRange = json.Str("volRange") ?? "m12",
+                    Appearance = json.Str("appearance") ?? "system",
                 };
             }
             catch { return new Prefs(); }
@@ -1152,4 +1151,33 @@ public sealed class AppState
     }
 
     private void OnTimer(DispatcherQueueTimer sender, object e) => _ = TickAsync();
+}
+
+public sealed class JobState
+{
+    public required string ProjectId { get; init; }
+    public BackupPhase Phase { get; set; }
+    public string Message { get; set; } = "Backup wird vorbereitet";
+    public long DoneBytes { get; set; }
+    public long TotalBytes { get; set; }
+    public string Label { get; set; } = "";
+    public string? CurrentFile { get; set; }
+    public List<MailboxProgress> Mailboxes { get; set; } = new();
+    public bool Auto { get; set; }
+    public HistoryEntry? Result { get; set; }
+
+    public ProgressUnit Unit { get; set; }
+
+    /// <summary>
+    /// Relies on enum order: every phase from Planning through Finalizing, inclusive, counts as
+    /// running.
+    /// </summary>
+    public bool IsRunning => Phase is >= BackupPhase.Planning and <= BackupPhase.Finalizing;
+
+    /// <summary>
+    /// A zero or negative total yields 0, and overshoot is capped, so 150 of 100 reads 1.0.
+    /// </summary>
+    public double Fraction => TotalBytes > 0
+        ? Math.Min(1.0, DoneBytes / (double)TotalBytes)
+        : 0.0;
 }

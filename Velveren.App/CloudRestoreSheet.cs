@@ -267,7 +267,7 @@ public sealed class CloudRestoreSheet : ContentControl
         // A random subfolder per fetch keeps two previews of files with the same name from
         // overwriting each other.
         var temp = Path.Combine(_tempDir, Guid.NewGuid().ToString("N")[..6], Path.GetFileName(path.TrimEnd('/')));
-        await new SnapshotEngine(State.CloudStore!, vault).FetchFileAsync(selectedRef, path, temp);
+        await new SnapshotEngine(State.CloudStore, vault).FetchFileAsync(selectedRef, path, temp);
         return temp;
     }
 
@@ -368,7 +368,7 @@ public sealed class CloudRestoreSheet : ContentControl
             string? error = null;
             try
             {
-                await new SnapshotEngine(State.CloudStore!, vault).RestoreAsync(backupRef, dest, paths,
+                await new SnapshotEngine(State.CloudStore, vault).RestoreAsync(backupRef, dest, paths,
                     isCancelled: () => flag.IsCancelled,
                     progress: p => DispatcherQueue.TryEnqueue(() =>
                     {
@@ -397,14 +397,4 @@ public sealed class CloudRestoreSheet : ContentControl
             });
         });
     }
-}
-
-public sealed class VolBucket
-{
-    public int Index;
-    public DateTimeOffset From, To;
-    public bool Show;
-    public string Label = "";
-    public long Vol, VolMobile;
-    public int Runs, Err;
 }

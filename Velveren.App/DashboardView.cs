@@ -18,6 +18,16 @@ namespace Velveren.App;
 /// <summary>The time range of the dashboard's volume chart.</summary>
 public enum VolRange { H24, D3, W1, M1, M12 }
 
+public sealed class VolBucket
+{
+    public int Index;
+    public DateTimeOffset From, To;
+    public bool Show;
+    public string Label = "";
+    public long Vol, VolMobile;
+    public int Runs, Err;
+}
+
 /// <summary>Übersicht: Kennzahlen, Diagramme, Verbindungen, Speicher und die letzten Läufe.</summary>
 public sealed class DashboardView : ContentControl
 {
@@ -536,10 +546,11 @@ public sealed class DashboardView : ContentControl
         if (points.Count < 2)
         {
             var empty = new Grid { MinHeight = 150 };
-            empty.Children.Add(Ui.Label("Noch zu wenige erfolgreiche Läufe für einen Trend.", 12, Ui.DimColor));
+            var text = Ui.Label("Noch zu wenige erfolgreiche Läufe für einen Trend.", 12, Ui.DimColor);
+            empty.Children.Add(text);
             body = empty;
-            ((TextBlock)((Grid)body).Children[0]).HorizontalAlignment = HorizontalAlignment.Center;
-            ((TextBlock)((Grid)body).Children[0]).VerticalAlignment = VerticalAlignment.Center;
+            text.HorizontalAlignment = HorizontalAlignment.Center;
+            text.VerticalAlignment = VerticalAlignment.Center;
         }
         else
         {

@@ -497,12 +497,12 @@ public sealed class M365RestoreSheet : ContentControl
         row.Children.Add(text);
         // While a preview is being prepared, its row shows a spinner instead of the eye button.
         // ShowPreview also refuses a second request until the first one finishes.
-        FrameworkElement? preview = _previewBusyId == message.Id
+        FrameworkElement preview = _previewBusyId == message.Id
             ? Spinner(14)
             : IconButton("\uE7B3", () => ShowPreview(message), "Vorschau (.eml öffnen)");
-        if (preview is not null) preview.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetColumn(preview!, 2);
-        row.Children.Add(preview!);
+        preview.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(preview, 2);
+        row.Children.Add(preview);
         return row;
     }
 

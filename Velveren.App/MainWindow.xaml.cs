@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
         _badgeHost.Content = b;
         // The pattern match always succeeds here. It just gets at the label row to centre it
         // vertically.
-        if (_badgeHost.Content is Border bb && bb.Child is StackPanel sp)
+        if (b.Child is StackPanel sp)
         {
             sp.VerticalAlignment = VerticalAlignment.Center;
             foreach (var child in sp.Children.OfType<FrameworkElement>()) child.VerticalAlignment = VerticalAlignment.Center;

@@ -239,7 +239,7 @@ public sealed class ProjectEditorSheet : ContentControl
         {
             var format = SegmentPicker(
                 ["Snapshots (platzsparend, empfohlen)", "ZIP-Archive (ohne Velveren lesbar)"],
-                (int)_project.FolderFormat == 0 ? 0 : 1,
+                _project.FolderFormat == FolderFormat.Snapshot ? 0 : 1,
                 i => { _project.FolderFormat = i == 0 ? FolderFormat.Snapshot : FolderFormat.Zip; Build(); });
             body.Children.Add(Field("Speicherformat", Ui.VStack(6, format,
                 Ui.Label(_project.FolderFormat == FolderFormat.Snapshot
@@ -273,8 +273,8 @@ public sealed class ProjectEditorSheet : ContentControl
             versioning.Items.Add("Versionen (v1, v2, …)");
             versioning.Items.Add("Eine Datei (ersetzen)");
             versioning.Items.Add("Zeitstempel im Namen");
-            // Any mode other than Single or Timestamped, including Enumerated, maps to index 0.
-            // This matches the reverse mapping in the handler.
+            // Any mode other than Single or Timestamp, that is Version, maps to index 0. This
+            // matches the reverse mapping in the handler.
             versioning.SelectedIndex = _project.Versioning switch { VersioningMode.Single => 1, VersioningMode.Timestamp => 2, _ => 0 };
             versioning.SelectionChanged += (_, _) =>
             {

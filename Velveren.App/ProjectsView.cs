@@ -135,7 +135,7 @@ public sealed class ProjectsView : ContentControl
             var bar = Ui.ProgressBar(jobState.Fraction);
             bar.Width = 160;
             status = Ui.VStack(6, Ui.Label(jobState.Message, 11.5, color: Ui.MutedColor), bar);
-            ((StackPanel)status).HorizontalAlignment = HorizontalAlignment.Right;
+            status.HorizontalAlignment = HorizontalAlignment.Right;
         }
         else
         {
