@@ -908,8 +908,8 @@ public sealed class AppState
         if (AgentPairing is { } pairing && Uri.TryCreate(pairing.Server, UriKind.Absolute, out var vaultUri) &&
             !status.Any(s => s.Host == vaultUri.Host))
         {
-            // A URI with no explicit port falls back to the agent port. The agent is added only when its
-            // host is not already among the probed shares.
+            // A URI with no explicit port falls back to the agent port. The agent is added only
+            // when its host is not already among the probed shares.
             var reachable = await Reachability.ProbeAsync(vaultUri.Host, vaultUri.IsDefaultPort ? SubnetScan.AgentPort : vaultUri.Port);
             var label = string.IsNullOrWhiteSpace(pairing.AgentName) ? "Mein NAS" : pairing.AgentName;
             status.Add(new ServerStatus("vault-agent", label, vaultUri.Host, reachable));
