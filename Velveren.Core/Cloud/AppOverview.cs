@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace Velveren.Core.Cloud;
 
 /// <summary>
-/// Pro-Übersicht einer App – DER Cloud-Endpoint GET /api/overview (1.7.2/1.7.3).
+/// Pro-Übersicht einer App – DER Cloud-Endpoint GET /api/overview.
 ///
 /// KPIs = Aggregat ALLER Aktivität (alle Geräte + Besucher), NICHT die Historie des
 /// angemeldeten Geräts – die steht pro Gerät in History.
